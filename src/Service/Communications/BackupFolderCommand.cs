@@ -1,0 +1,10 @@
+namespace AlreBex.Service.Communications
+{
+    public record BackupFolderCommand
+ : FromServerBackupCommand
+    {
+        public BackupFolderCommand(string Directory) : base(Directory)
+        {
+        }
+    }
+}

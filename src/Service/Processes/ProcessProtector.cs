@@ -1,0 +1,72 @@
+using System.Diagnostics;
+using AlreBex.Service.Processes;
+
+namespace AlreBex.Service.Processes;
+public static class ProcessProtector
+{
+    private static readonly Dictionary<string, Stopwatch> stopWatchs = [];
+    private static readonly Dictionary<string, SemaphoreSlim> semaphorePool = [];
+
+    private static void CreateIfNotExists(string semaphoreName)
+    {
+        if (stopWatchs.TryGetValue(semaphoreName, out var _) == false)
+        {
+            stopWatchs[semaphoreName] = Stopwatch.StartNew();
+        }
+
+        if (semaphorePool.TryGetValue(semaphoreName, out var _) == false)
+        {
+            semaphorePool[semaphoreName] = new SemaphoreSlim(1, 1); // Max 1 task at once
+        }
+    }
+
+    // Calculate elapsed time with higher precision (microseconds)
+    private static int GetMicrosecondsElapsedTime(string semaphoreName)
+    {
+        var stopwatch = stopWatchs[semaphoreName];
+        return (int)((stopwatch.ElapsedTicks * 1_000_000) / Stopwatch.Frequency);
+    }
+
+    public static async Task<bool> WaitForProcessIfIsRungingAsync(string semaphoreName)
+    {
+        CreateIfNotExists(semaphoreName);
+
+        // If no process is running, just return false
+        if (semaphorePool[semaphoreName].CurrentCount == 1)
+        {
+            return false;
+        }
+
+        // If a process is running, wait for it to finish
+        await semaphorePool[semaphoreName].WaitAsync(); // Wait using the semaphore
+        semaphorePool[semaphoreName].Release(); // Immediately release it after waiting
+
+        return true;
+    }
+
+    public static async Task StartProcessAsync(string semaphoreName)
+    {
+        CreateIfNotExists(semaphoreName);
+
+        await semaphorePool[semaphoreName].WaitAsync(); // Wait until we can acquire the semaphore
+        stopWatchs[semaphoreName] = Stopwatch.StartNew(); // Start the stopwatch after acquiring access
+        Console.WriteLine($"{semaphoreName} Process Started [{DateTime.Now}]");
+    }
+
+    public static async Task EndProcessAsync(string semaphoreName)
+    {
+        CreateIfNotExists(semaphoreName);
+
+        stopWatchs[semaphoreName].Stop(); // Stop the timer when the process is completed
+        var elapsedTimeMilliseconds = GetMicrosecondsElapsedTime(semaphoreName);
+        Console.WriteLine($"{semaphoreName} Process Ended [{DateTime.Now}] elapsed time {elapsedTimeMilliseconds:D4} microseconds.");
+
+        // we need the process to wait for 1 second after releasing the semaphore
+        // so that another thread waiting for this one have the time to start with a condition we can check.
+        // Stopping the stopwatch permits that condition to succeed
+        // so this process is safe for those threads.
+        // And waiting 1 second will likely ensure us it is done.
+        await Task.Delay(1000);
+        semaphorePool[semaphoreName].Release(); // Release the semaphore after the process completes
+    }
+}

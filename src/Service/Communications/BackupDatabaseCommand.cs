@@ -6,6 +6,7 @@ namespace AlreBex.Service.Communications
     {
         public BackupDatabaseCommand(string password = CONFIGURATIONS.DEFAULT_APP_DATABASE_ENCRYPTION_PASSWORD)
             : this(password, CONFIGURATIONS.BACKUP_DIRECTORY) { }
+        [System.Text.Json.Serialization.JsonConstructor]
         public BackupDatabaseCommand(string password, string backupDirectory)
             : this(password, backupDirectory, true, true) { }
     }

@@ -42,7 +42,7 @@ ON U.Logon = P.Logon";
         {
             Console.WriteLine("Starting backup...");
 
-            var backupDirectory = command.BackupDirectory;
+            var backupDirectory = DbFileHelper.GetNewBackupFilePath(command.BackupDirectory);
             var createDatabasePasswordBackup = command.CreateDatabasePasswordBackup;
             var createPasswordBackup = command.CreatePasswordBackup;
             var password = command.Password;

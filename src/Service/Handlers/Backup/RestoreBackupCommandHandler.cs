@@ -45,10 +45,10 @@ LEFT JOIN UsersPasswords P
         {
             Console.WriteLine("Starting backup restoration...");
 
-            var backupDirectory = command.Directory;
+            var backupDirectory = command.BackupDirectory;
             var dbPath = CONFIGURATIONS.APP_DATABASE_FILEPATH; // your live DB
             var backupDbPath = dbPath + ".restore";
-            var sqlExecutor = new SqlExecutor(command.Password);
+            var sqlExecutor = new SqlExecutor(command.Password, DbFileHelper.GetLatestBackupFilePath(backupDirectory));
 
             try
             {
@@ -63,7 +63,7 @@ LEFT JOIN UsersPasswords P
                 DbFileHelper.CreateAlreBexDatabaseFile(backupDbPath);
 
                 // 3) same as create-empty: load datalayer + set schema
-                var dataManager = await sqlExecutor.GetDataManagerAsync();
+                var dataManager = await sqlExecutor.GetDataManagerAsync(backupDbPath);
                 string dataSchema = Path.Combine(CONFIGURATIONS.SYSTABLES_PATH, CONFIGURATIONS.MS_SQLSERVER_DATALAYER_SCHEMA_FILENAME);
 
                 string[] commands = await ScriptAndBatchLoader.LoadCommandsFromUrlsAsync(new[] { dataSchema });

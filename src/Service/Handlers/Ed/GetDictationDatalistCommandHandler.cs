@@ -330,7 +330,7 @@ ORDER BY U14.SourceSelectorDescription";
             string operatorFilter = GetDictationDataListStringFromCommandParameter(inputCommand, GetDictationDataListRequest.OperatorIdKey) ?? "''";
             string entryTypeFilter = GetDictationDataListStringFromCommandParameter(inputCommand, GetDictationDataListRequest.EntryTypeKey) ?? "''";
 
-            string statusFilterValue = UnescapeSqliteWildcards(GetDictationDataListStringFromCommandParameter(inputCommand, GetDictationDataListRequest.StatusFilterKey) ?? "1");
+            string statusFilterValue = UnescapeSqliteWildcards(GetDictationDataListStringFromCommandParameter(inputCommand, GetDictationDataListRequest.StatusFilterKey) ?? "'1'");
             string withWorkList3 = GetDictationDataListStringFromCommandParameter(inputCommand, GetDictationDataListRequest.WorkList3Key) ?? "1";
             string viewCriteria = inputCommand.Parameters[GetDictationDataListRequest.ViewCriteriaKey] ?? "";
 
@@ -378,14 +378,14 @@ UNION
 
             // Replace placeholders in the main query
             string query = tableName
+                .Replace("@Table", tableSubQueryName)
                 .Replace("@viewCriteria", orderClause)
                 .Replace("@OrderBy", dictationOrderBy)
                 .Replace("@Where", whereClause)
                 .Replace("@WorkList3", withWorkList3Query)
                 .Replace("@SdFilter", (siteFilter != "''") ? $" U2.Id LIKE '{siteFilter.Replace("'", "''")}' AND" : "")
                 .Replace("@SdTypeFilter", (entryTypeFilter != "''") ? $"EntryType LIKE '{entryTypeFilter.Replace("'", "''")}' AND" : "")
-                .Replace("@SdStatusFilter", (statusFilterValue != "'1'") ? $"Status IN {statusFilterValue.Replace("'", "''")} AND" : "")
-                .Replace("@Table2", tableSubQueryName);
+                .Replace("@SdStatusFilter", (statusFilterValue != "'1'") ? $"Status IN {statusFilterValue.Replace("'", "''")} AND" : "");
 
             // Apply common replacements
             query = query

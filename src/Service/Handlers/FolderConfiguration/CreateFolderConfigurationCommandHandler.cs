@@ -19,7 +19,7 @@ namespace AlreBex.Service.Handlers.FolderConfiguration
                 "2>&1",
                 commandDirectory
             };
-            await ShellHelper.RunFileAsync("create_folder_configuration", arguments);
+            await FileHelper.RunFileAsync("create_folder_configuration", arguments);
             stopwatch.Stop();
 
             await OssConduitLocator.GetOssConduit().DispatchServerCommandToClientAsync(inputCommand);

@@ -1,4 +1,5 @@
 using AlreBex.Service.Communications;
+using AlreBex.Service.Helpers;
 
 namespace AlreBex.Service.Handlers.SystemTracking
 {

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
@@ -6,6 +7,7 @@ using AspNetComponents = Microsoft.AspNetCore.Components;
 
 namespace AlreBex.Web.Backup;
 
+[AspNetComponents.Route(NavigationManager.Backup)]
 [AspNetComponents.Layout(typeof(AlreBex.Web.Components.Layout.MainLayout))]
 public partial class BackupView
 {

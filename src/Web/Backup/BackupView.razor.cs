@@ -11,7 +11,7 @@ public partial class BackupView() : DisposableComponent
     public required BackupViewModel ViewModel { get; set; }
 
     [Inject]
-    private required PageDispatcher Nav { get; set; }
+    private PageDispatcher Nav { get; set; }
 
     protected override void OnInitialized()
     {

@@ -7,7 +7,7 @@ namespace AlreBex.Web.Backup
     public class BackupViewModel : ViewModelBase
     {
         #region Model fields and properties
-        public string? BackupFolder { get; set; }
+        public string? BackupFolder { get; set; } = CONFIGURATIONS.BACKUP_DIRECTORY;
         public string? BackupFullPath { get; set; }
 
         #endregion

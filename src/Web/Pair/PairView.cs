@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
@@ -7,6 +8,7 @@ using AspNetComponents = Microsoft.AspNetCore.Components;
 
 namespace AlreBex.Web.Pair;
 
+[AspNetComponents.Route(NavigationManager.Pair)]
 [AspNetComponents.Layout(typeof(AlreBex.Web.Components.Layout.MainLayout))]
 public partial class PairView
 {

@@ -95,8 +95,8 @@ namespace AlreBex.Web.Pair
             {
                 var request = new GetListValuesRequest();
                 var response = await apiClient.PostAsync<GetListValuesResponse>(request);
-                SetRecords(new List<GetListValuesResponse>() { response });
                 RecordsCollection = response;
+                SetRecords(new List<GetListValuesResponse>() { response });
 
             }
             catch (Exception ex)

@@ -33,7 +33,7 @@ namespace AlreBex.Web.Services.Client
             httpClient = new HttpClient(socketsHandler)
             {
                 Timeout = TimeSpan.FromMilliseconds(7200000), //time out set to 7200 seconds
-                BaseAddress = new Uri(SHARED_CONSTANTS.INTERPROCESS_COMMAND_ADDRESS + "/command")
+                BaseAddress = new Uri(SHARED_CONSTANTS.INTERPROCESS_COMMAND_ADDRESS + "/command/")
             };
         }
 

@@ -1,0 +1,16 @@
+namespace AlreBex.Web.Services.Breadcrumb
+{
+    public class BreadcrumbItem
+    {
+        public string Text { get; set; } = string.Empty;
+        public string? Url { get; set; }
+        public string? Icon { get; set; }
+        public Action? Action { get; set; }
+    }
+
+    public partial class BreadcrumbService
+    {
+        // The admin menu's crumb redraws the trail it heads.
+        private void AdminMenuRefresh() => SetTrunkBreadcrumb();
+    }
+}

@@ -1,0 +1,7 @@
+namespace AlreBex.Web.Services.Client
+{
+    public class ApiOptions
+    {
+        public string BaseUrl { get; set; } = string.Empty;
+    }
+}

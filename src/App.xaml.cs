@@ -1,9 +1,3 @@
-using AlreBex.API.Controllers;
-using AlreBex.API.Exceptions;
-using AlreBex.API.Models;
-using AlreBex.Commands;
-using AlreBex.ExtensionMethods;
-using AlreBex.Models;
 using AlreBex.Services;
 using AlreBex.Services.Data;
 

@@ -5,8 +5,6 @@ using AlreBex.Services;
 using AlreBex.Views;
 using AlreBex.Objects;
 using AlreBex.Objects.Configuration;
-using AlreBex.Resources.Languages;
-using user_interface_common.Services;
 
 namespace AlreBex;
 
@@ -18,9 +16,61 @@ public partial class AppShell
 
     public AppShell()
     {
+        // Must run first, since UpdateTitles sets titles on the items this creates.
         InitializeComponent();
         LoadRouting();
         LoadEventHandlers();
+
+        // Enregistrer les routes pour la navigation
+        Routing.RegisterRoute("home", typeof(DictationsPage));
+        Routing.RegisterRoute("settings", typeof(SettingsPage));
+        Routing.RegisterRoute("login", typeof(SitesPage));
+
+        // Subscribe to language changes for dynamic title updates
+        LocalizationService.Instance.LanguageChanged += OnLanguageChanged;
+
+        // Sets titles once for the current language; later changes come through
+        // LanguageChanged.
+        UpdateTitles();
+    }
+
+    private void OnLanguageChanged(object? sender, EventArgs e)
+    {
+        UpdateTitles();
+    }
+
+    private void UpdateTitles()
+    {
+        SitesItem.Title = Strings.Instance["ChangeSite"];
+        DictationItem.Title = Strings.Instance["Home"];
+        SettingsItem.Text = Strings.Instance["Settings"];
+    }
+
+    private async void OnLoginClicked(object? sender, EventArgs e)
+    {
+        // The leading // makes this an absolute route, replacing the navigation stack.
+        await Shell.Current.GoToAsync("//login");
+    }
+
+    private async void OnSiteSelectionClicked(object? sender, EventArgs e)
+    {
+        // The site is chosen on the login page, so this shares its route.
+        await Shell.Current.GoToAsync("//login");
+    }
+
+    /// <summary>
+    /// The flyout's heading above the site list.
+    /// </summary>
+    private object LoadDataTemplate()
+    {
+        var grid = new Grid();
+        var separator = new Label { HeightRequest = 1, Margin = new Thickness(12, 5, 12, 5), VerticalOptions = LayoutOptions.Start };
+        separator.SetAppTheme<object>(VisualElement.BackgroundColorProperty, FindResource("LightBorderColor"), FindResource("DarkBorderColor"));
+        var title = new Label { Text = "Site actif :", BackgroundColor = Colors.Transparent, FontSize = 14, HorizontalTextAlignment = TextAlignment.Start, Margin = new Thickness(12, 15, 0, 5) };
+        title.SetAppTheme<object>(Label.TextColorProperty, FindResource("LightTextSecondaryColor"), FindResource("DarkTextSecondaryColor"));
+        grid.Children.Add(separator);
+        grid.Children.Add(title);
+        return grid;
     }
 
     protected override void OnAppearing()

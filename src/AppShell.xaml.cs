@@ -10,6 +10,15 @@ namespace AlreBex;
 
 public partial class AppShell : Shell
 {
+    private Image HeaderImage;
+    private FlyoutItem DictationItem;
+    private FlyoutItem SitesItem;
+    private MenuItem SettingsItem;
+    private Button AboutButton;
+    private Label VersionNumber;
+    private Label VersionChannel;
+    private Button ModeButton;
+
     [MemberNotNull(nameof(HeaderImage))]
     [MemberNotNull(nameof(DictationItem))]
     [MemberNotNull(nameof(SitesItem))]

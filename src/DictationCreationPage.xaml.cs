@@ -1,14 +1,11 @@
-using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
 using System;
 
-using AlreBex.Models.Site;
 using AlreBex.Popups;
 using AlreBex.Services;
 
 namespace AlreBex;
 
-[XamlFilePath("DictationCreationPage.xaml")]
 public partial class DictationCreationPage : ContentPage
 {
     /// <summary>

@@ -5,19 +5,7 @@ namespace AlreBex;
 
 public partial class DictationEditorPage
 {
-    /// <summary>
-    /// Points at either dictationAudioService or instructionAudioService and is null until
-    /// LoadAudioService runs, which is why callers check it.
-    /// </summary>
-    AudioService currentAudioService;
-    AudioService dictationAudioService;
-    AudioService instructionAudioService;
-
-    AudioService.AudioType currentAudioType = AudioService.AudioType.Dictation;
     AudioService.AudioMode currentAudioMode = AudioService.AudioMode.Insertion;
-
-    string dictationFinalFileName = null!;
-    string instructionFinalFileName = null!;
 
     /// <summary>
     /// Both services share the same progress, peak and playback-finished handlers, so those

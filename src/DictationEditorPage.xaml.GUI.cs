@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Core;
 using AlreBex.Helpers;
 using AlreBex.Services.Audio;
 
@@ -6,8 +5,6 @@ namespace AlreBex;
 
 public partial class DictationEditorPage
 {
-    AnimationHelper animateInfoImage;
-
     // GUI
     void SetVueMeterValue(double value)
     {

@@ -30,11 +30,12 @@ public partial class DictationEditorPage : ContentPage
     private string instructionFinalFileName = "instruction";
 
     // Objets pour les services audio
+    // currentAudioService points at either dictationAudioService or instructionAudioService and is
+    // null until LoadAudioService runs, which is why callers check it.
     private AudioService? currentAudioService;
     private AudioService? dictationAudioService;
     private AudioService? instructionAudioService;
     private AudioType currentAudioType = AudioType.Dictation;
-    private AudioMode currentAudioMode = AudioMode.Record;
 
     /// <summary>
     /// Setting this always posts to the main thread, so it can be called from any thread. The read
@@ -732,7 +733,7 @@ public partial class DictationEditorPage : ContentPage
         {
             // Each save step has its own try. A failure in the object update or in one audio file
             // is logged and does not block the others.
-            await DictationsManager.UpdateDictationAsync(currentDictation, updateSendState: true);
+            await DictationsManager.UpdateDictationAsync(currentDictation, invokeUpdated: true);
         }
         catch (Exception ex)
         {

@@ -1,9 +1,7 @@
 using CommunityToolkit.Maui.Views;
-using AlreBex.Controls;
 using AlreBex.Objects;
 using AlreBex.Popups;
 using AlreBex.Services;
-using AlreBex.Styles;
 using AlreBex.Views;
 
 namespace AlreBex;
@@ -205,8 +203,8 @@ public partial class DictationsPage : ContentPage
                 await Navigation.PushModalAsync(creationPage);
 
                 var result = await creationPage.WaitForResultAsync();
-                ident = result.name;
-                jobTitle = result.job;
+                ident = result.Ident;
+                jobTitle = result.Title;
 
                 // Both values null is read as a cancelled creation; the modal is still open, so it
                 // is popped here before returning.
@@ -236,7 +234,7 @@ public partial class DictationsPage : ContentPage
                 // Allow UI to update
                 await Task.Yield();
 
-                await Navigation.PushAsync(new DictationEditorPage(newDictation, true, selfDestruct: false));
+                await Navigation.PushAsync(new DictationEditorPage(newDictation, true, isSentDictation: false));
 
                 creationPage = null;
                 newDictation = null;

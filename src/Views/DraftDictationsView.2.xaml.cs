@@ -192,7 +192,7 @@ public partial class DraftDictationsView : ContentView, INotifyPropertyChanged
             };
             Grid.SetColumn(card, 0);
             SetThemeResource(card, VisualElement.BackgroundColorProperty, "LightBackgroundTertiaryColor", "DarkBackgroundTertiaryColor");
-            SetThemeResource(card, Frame.BorderColorProperty, "LightBackgroundTertiaryColor", "DarkBackgroundTertiaryColor");
+            SetThemeResource(card, Microsoft.Maui.Controls.Frame.BorderColorProperty, "LightBackgroundTertiaryColor", "DarkBackgroundTertiaryColor");
             if (DeviceInfo.Platform == DevicePlatform.Android)
             {
                 card.HasShadow = true;
@@ -232,6 +232,11 @@ public partial class DraftDictationsView : ContentView, INotifyPropertyChanged
 
             return new ContentView { Content = rowGrid };
         });
+    }
+
+    private sealed partial class DraftDictationTemplate
+    {
+        internal object LoadDataTemplate() => root.CreateDraftDictationTemplate().CreateContent();
     }
 
     private FontImageSource CreatePriorityGlyph(string glyph)

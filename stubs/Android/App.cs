@@ -1,0 +1,88 @@
+// Stand-in for the Android activity, window and intent members MainActivity uses.
+namespace Android.OS
+{
+    public class Bundle : Java.Lang.Object;
+}
+
+namespace Android.Net
+{
+    public class Uri : Java.Lang.Object
+    {
+        public string? Path { get; private init; }
+        public string? Scheme { get; private init; }
+
+        public static Uri Parse(string uriString)
+        {
+            var isPath = System.IO.Path.IsPathRooted(uriString);
+            return new Uri
+            {
+                Scheme = isPath ? "file" : new System.Uri(uriString).Scheme,
+                Path = isPath ? uriString : new System.Uri(uriString).LocalPath,
+            };
+        }
+    }
+}
+
+namespace Android.Content
+{
+    public class Intent : Java.Lang.Object
+    {
+        public const string ActionView = "android.intent.action.VIEW";
+        public const string ActionMain = "android.intent.action.MAIN";
+
+        public Intent(string action, Android.Net.Uri? data = null)
+        {
+            Action = action;
+            Data = data;
+        }
+
+        public string? Action { get; set; }
+        public Android.Net.Uri? Data { get; set; }
+    }
+}
+
+namespace Android.Graphics
+{
+    public readonly record struct Color(int Argb)
+    {
+        public static Color ParseColor(string colorString) =>
+            new(unchecked((int)Convert.ToUInt32(colorString.TrimStart('#').PadLeft(8, 'F'), 16)));
+    }
+}
+
+namespace Android.Views
+{
+    public class Window : Java.Lang.Object
+    {
+        public Android.Graphics.Color StatusBarColor { get; private set; }
+        public Android.Graphics.Color NavigationBarColor { get; private set; }
+        // Whether the bar icons are drawn dark, for a light bar.
+        public bool LightStatusBar { get; set; }
+
+        public void SetStatusBarColor(Android.Graphics.Color color) => StatusBarColor = color;
+        public void SetNavigationBarColor(Android.Graphics.Color color) => NavigationBarColor = color;
+    }
+}
+
+namespace Android.App
+{
+    public class Activity : Java.Lang.Object
+    {
+        public Android.Content.Intent? Intent { get; set; }
+        public Android.Views.Window Window { get; } = new();
+
+        protected virtual void OnCreate(Android.OS.Bundle? savedInstanceState)
+        {
+        }
+
+        /// <summary>
+        /// What Android does when it starts the activity.
+        /// </summary>
+        public void PerformCreate(Android.OS.Bundle? savedInstanceState = null) => OnCreate(savedInstanceState);
+    }
+}
+
+namespace Microsoft.Maui
+{
+    public class MauiAppCompatActivity : Android.App.Activity;
+}

@@ -83,6 +83,8 @@ public partial class App : Microsoft.Maui.Controls.Application
         DictationsManager.StartAutoSendLoop(TimeSpan.FromMinutes(3));
 
         DictationsManager.StartAutoPurgeLoop(TimeSpan.FromHours(1));
+
+        IsLoaded = true;
     }
 
     

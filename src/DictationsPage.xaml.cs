@@ -46,6 +46,8 @@ public partial class DictationsPage : ContentPage
 
         DictationsManager.DictationsLoaded += OnDictationsLoaded;
         DictationsManager.DictationsUpdated += OnDictationsUpdated;
+        // Dictations loaded before the page was made are shown at once.
+        if (App.IsLoaded) OnDictationsLoaded();
 
         _draftsView = new DraftDictationsView(this);
         _sentView = new SentDictationsView(this);

@@ -102,6 +102,7 @@ public partial class DraftDictationsView : ContentView, INotifyPropertyChanged
 
 	void OnViewLoaded(object sender, EventArgs e)
 	{
+		LoadItemsSource();
 	}
 
 	/// <summary>

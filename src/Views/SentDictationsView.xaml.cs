@@ -39,6 +39,7 @@ public partial class SentDictationsView : ContentView, INotifyPropertyChanged
     }
     private void OnViewLoaded(object sender, EventArgs e)
     {
+        LoadItemsSource();
     }
 
     void OnSentRefresh(object sender, EventArgs e)

@@ -87,7 +87,7 @@ public sealed class AlreBexHost
         Window.ToHandler(Context);
         GiveHandler(Window.Page!);
         // As Android's shell renderer does, the shown content's page is made when shown.
-        Shell.Navigated += (_, _) => ShowCurrentContent();
+        Shell.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Shell.CurrentItem)) ShowCurrentContent(); };
         ShowCurrentContent();
         ((IWindow)Window).Created();
         ((IWindow)Window).Activated();

@@ -1,0 +1,64 @@
+using AlreBex.Host;
+
+namespace AlreBex.AppTests;
+
+/// <summary>
+/// The app started once on the host example, over a new data folder; the microphone reads a
+/// tone written here.
+/// </summary>
+public sealed class HostFixture : IAsyncLifetime
+{
+    public string DataFolder { get; } = Directory.CreateTempSubdirectory("alrebex-app-").FullName;
+    public AlreBexHost Host { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        var microphone = Path.Combine(DataFolder, "micro.wav");
+        WriteTone(microphone, seconds: 1);
+        Environment.SetEnvironmentVariable("ALREBEX_MICROPHONE_WAV", microphone);
+        Host = await AlreBexHost.StartAsync(Path.Combine(DataFolder, "device"));
+        await WaitUntilAsync(() => App.IsLoaded);
+    }
+
+    public Task DisposeAsync() => Task.CompletedTask;
+
+    /// <summary>
+    /// A 16 kHz mono 16-bit WAV file holding a 440 Hz tone.
+    /// </summary>
+    public static void WriteTone(string path, double seconds)
+    {
+        var samples = (int)(16000 * seconds);
+        using var writer = new BinaryWriter(File.Create(path));
+        writer.Write("RIFF"u8); writer.Write(36 + samples * 2); writer.Write("WAVEfmt "u8);
+        writer.Write(16); writer.Write((short)1); writer.Write((short)1); writer.Write(16000); writer.Write(32000); writer.Write((short)2); writer.Write((short)16);
+        writer.Write("data"u8); writer.Write(samples * 2);
+        for (var i = 0; i < samples; i++) writer.Write((short)(8000 * Math.Sin(2 * Math.PI * 440 * i / 16000)));
+    }
+
+    public Task Ui(Action action) => Host.Dispatcher.InvokeAsync(action);
+
+    public Task<T> Ui<T>(Func<T> function) => Host.Dispatcher.InvokeAsync(() => Task.FromResult(function()));
+
+    public async Task WaitUntilAsync(Func<bool> condition, int timeoutMilliseconds = 10000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(timeoutMilliseconds);
+        while (!await Ui(condition))
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("La condition attendue n'est pas venue");
+            await Task.Delay(50);
+        }
+    }
+
+    public async Task<T> WaitForPageAsync<T>() where T : Page
+    {
+        await WaitUntilAsync(() => Host.CurrentPage is T);
+        return (T)await Ui(() => Host.CurrentPage!);
+    }
+
+    public Task Click(Page page, string name) => Ui(() => page.FindByName<Button>(name).SendClicked());
+
+    public Task Press(Page page, string name) => Ui(() => { var b = page.FindByName<Button>(name); b.SendPressed(); b.SendReleased(); });
+}
+
+[CollectionDefinition("app")]
+public class AppCollection : ICollectionFixture<HostFixture>;

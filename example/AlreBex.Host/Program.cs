@@ -27,6 +27,7 @@ await host.Dispatcher.InvokeAsync(() =>
         Console.WriteLine(dictations.FindByName<Button>("Tab0Button").Text);
         Console.WriteLine(dictations.FindByName<Button>("Tab1Button").Text);
     }
+    Console.WriteLine($"Thème : {Application.Current?.UserAppTheme}");
     Console.WriteLine($"Site actif : {SitesManager.GetActiveSite()?.Name ?? "aucun"}");
 });
 

@@ -55,6 +55,38 @@ public sealed class HostFixture : IAsyncLifetime
         return (T)await Ui(() => Host.CurrentPage!);
     }
 
+    /// <summary>
+    /// Makes sure a site is active, adding one through the site pages when there is none.
+    /// </summary>
+    public async Task EnsureSiteAsync()
+    {
+        if (AlreBex.Services.SitesManager.GetActiveSite() == null)
+        {
+            await new SiteTests(this).Add_a_site_from_the_sites_page_with_an_imported_configuration();
+        }
+    }
+
+    public async Task<T> ShowFlyoutItemAsync<T>(int index) where T : Page
+    {
+        await Host.Dispatcher.InvokeAsync(async () =>
+        {
+            while (Host.Window.Navigation.ModalStack.Count > 0) await Host.Window.Navigation.PopModalAsync(false);
+            await Host.Shell.Navigation.PopToRootAsync(false);
+            Host.Shell.CurrentItem = Host.Shell.Items[index];
+            return true;
+        });
+        return await WaitForPageAsync<T>();
+    }
+
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     public Task Click(Page page, string name) => Ui(() => page.FindByName<Button>(name).SendClicked());
 
     public Task Press(Page page, string name) => Ui(() => { var b = page.FindByName<Button>(name); b.SendPressed(); b.SendReleased(); });
@@ -62,3 +94,12 @@ public sealed class HostFixture : IAsyncLifetime
 
 [CollectionDefinition("app")]
 public class AppCollection : ICollectionFixture<HostFixture>;
+
+public static class Reflect
+{
+    /// <summary>
+    /// A private field of a page, as the page's own code sees it.
+    /// </summary>
+    public static T Field<T>(object target, string name)
+        => (T)target.GetType().GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(target)!;
+}

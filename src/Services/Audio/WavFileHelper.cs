@@ -146,13 +146,11 @@ public static class WavFileHelper
                         // Position de l'insertion en bytes
                         var positionInBytes = MakeItEven((long)Math.Round(position * GetByteRate() / 1000m));
 
-                        positionInBytes += 2; // Correction pour aligner sur un échantillon PCM
-
                         // L'insertion doit se faire au début, mais après 44 octets à chaque fois
                         if (positionInBytes > sourceAudioLength)
                             positionInBytes = sourceAudioLength;
 
-                        var finalPartLength = sourceAudioLength - positionInBytes + 2;
+                        var finalPartLength = sourceAudioLength - positionInBytes;
 
                         // Nouvelle longueur totale
                         var totalAudioLength = sourceAudioLength + insertAudioLength;
@@ -166,7 +164,7 @@ public static class WavFileHelper
                             GetByteRate());
 
                         // Copier les données jusqu'à la position d'insertion
-                        CopyFileSection(sourceFileStream, backupStream, 44, positionInBytes - 2);
+                        CopyFileSection(sourceFileStream, backupStream, 44, positionInBytes);
 
                         // Ajouter le fichier source à insérer
                         CopyFileSection(insertFileStream, backupStream, 44, insertAudioLength);

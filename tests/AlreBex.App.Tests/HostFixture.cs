@@ -78,6 +78,15 @@ public sealed class HostFixture : IAsyncLifetime
         return await WaitForPageAsync<T>();
     }
 
+    /// <summary>
+    /// The popup shown (as a modal page) once it is there.
+    /// </summary>
+    public async Task<T> WaitUntilPopupAsync<T>() where T : CommunityToolkit.Maui.Views.Popup
+    {
+        await WaitUntilAsync(() => (Host.CurrentPage as ContentPage)?.Content is T);
+        return await Ui(() => (T)((ContentPage)Host.CurrentPage!).Content);
+    }
+
     public static int FreePort()
     {
         var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);

@@ -71,8 +71,8 @@ public sealed class HostFixture : IAsyncLifetime
         await Host.Dispatcher.InvokeAsync(async () =>
         {
             while (Host.Window.Navigation.ModalStack.Count > 0) await Host.Window.Navigation.PopModalAsync(false);
-            await Host.Shell.Navigation.PopToRootAsync(false);
             Host.Shell.CurrentItem = Host.Shell.Items[index];
+            await Host.Shell.Navigation.PopToRootAsync(false);
             return true;
         });
         return await WaitForPageAsync<T>();

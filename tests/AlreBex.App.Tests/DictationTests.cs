@@ -70,6 +70,20 @@ public class DictationTests(HostFixture app)
         Assert.Equal(site.DefaultAuthor!.LoginName, dictation.AuthorUserLogon);
         Assert.Equal(site.DefaultRecipient!.LoginName, dictation.RecipientUserLogon);
         Assert.True(File.Exists(DictationStorageHelper.GetJsonFilePath(dictation.UId)));
+
+        // With no active site, the user is sent to the site editor.
+        await app.ShowFlyoutItemAsync<DictationsPage>(0);
+        await app.Ui(() => site.IsActive = false);
+        try
+        {
+            await app.Click(list, "AddDictationButton");
+            await app.WaitForPageAsync<SiteEditorPage>();
+            Assert.Contains(app.Host.Alerts, a => a.StartsWith("Attention : Aucun site n'est actif."));
+        }
+        finally
+        {
+            await SitesManager.SetActivedSite(site);
+        }
     }
 
     [Fact]

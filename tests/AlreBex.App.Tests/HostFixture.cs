@@ -1,4 +1,5 @@
 using AlreBex.Host;
+using AlreBex.Services;
 
 namespace AlreBex.AppTests;
 
@@ -20,7 +21,13 @@ public sealed class HostFixture : IAsyncLifetime
         await WaitUntilAsync(() => App.IsLoaded);
     }
 
-    public Task DisposeAsync() => Task.CompletedTask;
+    public Task DisposeAsync()
+    {
+        DictationsManager.StopAutoSendLoop();
+        DictationsManager.StopAutoPurgeLoop();
+        try { Directory.Delete(DataFolder, true); } catch (IOException) { }
+        return Task.CompletedTask;
+    }
 
     /// <summary>
     /// A 16 kHz mono 16-bit WAV file holding a 440 Hz tone.

@@ -36,6 +36,7 @@ public sealed class ServiceFixture : IAsyncLifetime
     public async Task DisposeAsync()
     {
         if (app != null) await app.DisposeAsync();
+        Directory.Delete(DataFolder, true);
     }
 
     public async Task<(HttpStatusCode Status, string Body)> PostAsync(string commandId, string json)

@@ -8,15 +8,35 @@ namespace AlreBex.Service.Tests;
 public class WorkTests(ServiceFixture service)
 {
     [Fact]
-    public async Task Create_folder_configuration_runs_the_shipped_script_in_the_named_folder()
+    public async Task Create_folder_configuration_runs_the_shipped_script_then_hands_the_command_to_the_client()
     {
         var folder = Path.Combine(service.DataFolder, "connecteur");
+        var port = ServiceFixture.FreePort();
+        using var client = new HttpListener();
+        client.Prefixes.Add($"http://127.0.0.1:{port}/");
+        client.Start();
+        var received = client.GetContextAsync().ContinueWith(t =>
+        {
+            var body = new StreamReader(t.Result.Request.InputStream).ReadToEnd();
+            t.Result.Response.Close();
+            return (t.Result.Request.Url!.AbsolutePath, body);
+        });
+        Environment.SetEnvironmentVariable("ALREBEX_CLIENT_URL", $"http://127.0.0.1:{port}");
+        try
+        {
+            var (status, _) = await service.PostAsync("CreateFolderConfigurationToken", JsonSerializer.Serialize(new { directory = folder }));
 
-        var (status, _) = await service.PostAsync("CreateFolderConfigurationToken", JsonSerializer.Serialize(new { directory = folder }));
-
-        Assert.Equal(HttpStatusCode.OK, status);
-        Assert.True(Directory.Exists(Path.Combine(folder, "Inbox")));
-        Assert.Contains($"Outbox={folder}/Outbox", File.ReadAllText(Path.Combine(folder, "folder_configuration.ini")));
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.True(Directory.Exists(Path.Combine(folder, "Inbox")));
+            Assert.Contains($"Outbox={folder}/Outbox", File.ReadAllText(Path.Combine(folder, "folder_configuration.ini")));
+            var (path, body) = await received;
+            Assert.Equal("/CreateFolderConfigurationToken", path);
+            Assert.Contains(folder, body);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("ALREBEX_CLIENT_URL", null);
+        }
     }
 
     [Fact]

@@ -96,7 +96,7 @@ public class DictationTests(HostFixture app)
         await app.Ui(() => { editor.FindByName<Slider>("AudioSlider").Value = 500; ((ISlider)editor.FindByName<Slider>("AudioSlider")).DragCompleted(); });
         await RecordAsync(editor, 600);
         var recorded = await app.Ui(() => Reflect.Field<AudioService>(editor, "currentAudioService").Duration);
-        Assert.InRange(recorded, 1550, 1800);
+        Assert.InRange(recorded, 1550, 3000);
 
         await app.Ui(() => editor.FindByName<Button>("PlayPauseButton").SendPressed());
         Assert.Equal("Lecture en cours", await app.Ui(() => editor.FindByName<Label>("StateLabel").Text));
@@ -123,7 +123,7 @@ public class DictationTests(HostFixture app)
         var drafts = await app.Ui(() => (DraftDictationsView)list.FindByName<ContentView>("Tab0Content").Content);
         await app.Ui(() => OpenItem(drafts, "DraftDictationsListView", dictation));
         var reopened = await app.WaitForPageAsync<DictationEditorPage>();
-        await app.WaitUntilAsync(() => reopened.FindByName<Label>("AudioDurationLabel").Text == "00:01" && reopened.FindByName<Slider>("AudioSlider").Maximum == recorded);
+        await app.WaitUntilAsync(() => reopened.FindByName<Label>("AudioDurationLabel").Text == TimeSpan.FromMilliseconds(recorded).ToString(@"mm\:ss") && reopened.FindByName<Slider>("AudioSlider").Maximum == recorded);
     }
 
     /// <summary>

@@ -143,10 +143,12 @@ public class SiteTests(HostFixture app)
     public void Imported_catalogue_sets_roles_defaults_topics_and_rights()
     {
         var site = new Site { Name = "Avant", ServerGuid = "g", DefaultAuthor = new LoginUserInfo { LoginName = "ancien" }, DefaultRecipient = new LoginUserInfo { LoginName = "mlefort" } };
-        var catalogue = Catalogue.Parse(Vpconf
+        var file = Path.Combine(app.DataFolder, "regles.vpconf");
+        File.WriteAllText(file, Vpconf
             .Replace("<CanEditServerName>true", "<CanEditServerName>True")
             .Replace("<TypeOfDelivery>EXC", "<TypeOfDelivery>SMTP")
             .Replace("<Worktypes>", "<Worktypes><Worktype><Nom>Compte rendu</Nom></Worktype>"));
+        var catalogue = Catalogue.Parse(File.ReadAllText(file));
 
         site.ImportCatalogueProperties(catalogue);
 

@@ -98,6 +98,7 @@ public class SiteTests(HostFixture app)
 
         await app.Ui(() => app.Host.Shell.Items.Select(i => i.GetType().GetProperty("MenuItem")?.GetValue(i)).OfType<SiteMenuItem>().Single(m => m.Tag.Name == "Clinique Sud").Command.Execute(null));
         await app.WaitUntilAsync(() => app.Host.DescribeShell().Contains("  (*) Clinique Sud (pmartin)"));
+        Assert.Equal(SitesManager.GetSites().Count, await app.Ui(() => app.Host.DescribeShell().Count(l => l.StartsWith("  ("))));
 
         await SitesManager.LoadSitesAsync();
         Assert.Equal("Clinique Sud", SitesManager.GetActiveSite()?.Name);

@@ -84,7 +84,8 @@ public class WorkTests(ServiceFixture service)
 
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal(["W1"], service.Sql("SELECT Id FROM WorkList3"));
-        // The WorkList7 statement groups by PerformedBy, a column of both WorkList and DictationTopics.
+        // The WorkList7 statement groups by PerformedBy, a column of both WorkList and DictationTopics
+        // (the details statement reads DT.PerformedBy), and selects W.DictationId, which its CTE lacks.
         Assert.Contains(service.Sql("SELECT Error FROM Errorlog"), e => e.Contains("ambiguous column name: PerformedBy"));
     }
 

@@ -79,22 +79,14 @@ namespace AlreBex.Service.Helpers
     public static class ScriptAndBatchLoader
     {
         /// <summary>
-        /// One script per file, path or URL.
+        /// One script per file.
         /// </summary>
         public static async Task<string[]> LoadCommandsFromUrlsAsync(IEnumerable<string> urls)
         {
             var commands = new List<string>();
             foreach (var url in urls)
             {
-                if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
-                {
-                    using var client = new HttpClient();
-                    commands.Add(await client.GetStringAsync(uri));
-                }
-                else
-                {
-                    commands.Add(await File.ReadAllTextAsync(url));
-                }
+                commands.Add(await File.ReadAllTextAsync(url));
             }
             return commands.ToArray();
         }
@@ -104,8 +96,6 @@ namespace AlreBex.Service.Helpers
     {
         public const string USERS = "Users";
         public const string USERS_PASSWORDS = "UsersPasswords";
-        public const string USER_RIGHTS = "UserRights";
-        public const string SITES = "Sites";
     }
 
     // Rows of the tables a backup carries.

@@ -22,7 +22,7 @@ namespace AlreBex.Service
             var app = builder.Build();
 
             await DbFileHelper.PrepareAppDatabaseAsync();
-            Console.WriteLine($"Base de données : {CONFIGURATIONS.APP_DATABASE_FILEPATH}");
+            Console.WriteLine($"Database: {CONFIGURATIONS.APP_DATABASE_FILEPATH}");
 
             app.MapPost("/command/{commandId}", async (string commandId, HttpRequest request) =>
             {

@@ -53,7 +53,7 @@ public class BackupAndLogTests(ServiceFixture service)
 
         var missing = await service.PostAsync("RestoreBackupCommand", $$"""{"password":"x","backupDirectory":"{{NewFolder()}}","createPasswordBackup":false}""");
         Assert.Equal(HttpStatusCode.InternalServerError, missing.Status);
-        Assert.Contains("Aucune sauvegarde", missing.Body);
+        Assert.Contains("No backup in", missing.Body);
 
         // The password backup runs SELECT ... INTO, which SQLite does not know.
         var passwordBackup = await service.PostAsync("BackupDatabaseCommand", $$"""{"password":"{{CONFIGURATIONS.APP_DATABASE_ENCRYPTION_PASSWORD}}","backupDirectory":"{{NewFolder()}}"}""");

@@ -19,9 +19,9 @@ namespace AlreBex.Service.Commands
         public static async Task<object?> DispatchAsync(string commandId, string json)
         {
             var commandType = FindCommandType(commandId)
-                ?? throw new KeyNotFoundException($"Commande inconnue : {commandId}");
+                ?? throw new KeyNotFoundException($"Unknown command: {commandId}");
             var command = (IAlreBexCommand)(JsonSerializer.Deserialize(string.IsNullOrWhiteSpace(json) ? "{}" : json, commandType, JsonOptions)
-                ?? throw new InvalidOperationException($"Commande vide : {commandId}"));
+                ?? throw new InvalidOperationException($"Empty command: {commandId}"));
             return await DispatchAsync(command);
         }
 
@@ -47,7 +47,7 @@ namespace AlreBex.Service.Commands
                 }
             }
 
-            throw new KeyNotFoundException($"Aucun gestionnaire pour la commande {command.CommandId}");
+            throw new KeyNotFoundException($"No handler for the command {command.CommandId}");
         }
     }
 }

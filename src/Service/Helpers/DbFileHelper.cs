@@ -46,17 +46,12 @@ namespace AlreBex.Service.Helpers
         }
 
         /// <summary>
-        /// The newest backup file of the folder (or the file itself when a file is named).
+        /// The newest backup file of the folder.
         /// </summary>
         public static string GetLatestBackupFilePath(string backupDirectory)
         {
-            if (File.Exists(backupDirectory))
-            {
-                return backupDirectory;
-            }
-
             return (Directory.Exists(backupDirectory) ? Directory.GetFiles(backupDirectory, "alrebex_backup_*.db3").Max() : null)
-                ?? throw new FileNotFoundException($"Aucune sauvegarde dans {backupDirectory}");
+                ?? throw new FileNotFoundException($"No backup in {backupDirectory}");
         }
 
         /// <summary>

@@ -14,7 +14,7 @@ namespace AlreBex.Web.Components
         {
             builder.AddMarkupContent(0, "<!DOCTYPE html>");
             builder.OpenElement(1, "html");
-            builder.AddAttribute(2, "lang", "fr");
+            builder.AddAttribute(2, "lang", "en");
             builder.OpenElement(3, "head");
             builder.AddMarkupContent(4, "<meta charset=\"utf-8\" /><base href=\"/\" />");
             // The backup folder field selects its path for editing when clicked.

@@ -34,20 +34,21 @@ namespace AlreBex.Web.Services.Navigation
         protected Task HandleHttpExceptionAsync(Exception exception)
         {
             ErrorMessage = exception.Message;
-            Console.WriteLine("Erreur du service : " + exception.Message);
+            Console.WriteLine("Service error: " + exception.Message);
             Changed?.Invoke();
             return Task.CompletedTask;
         }
     }
 
     /// <summary>
-    /// A page redrawn when its view models change; it lets go of them when disposed.
+    /// A page redrawn when its view models change; it lets go of them when disposed, unless told not to.
     /// </summary>
     public abstract class DisposableComponent : ComponentBase, IDisposable
     {
         private readonly List<ViewModelBase> viewModels = [];
 
-        // Whether the page's resources go when its circuit disconnects.
+        // Whether the page lets go of its view models when it is disposed (left, or its circuit
+        // disconnected); a page whose work goes on after it closes keeps hearing of it.
         public bool DisposeWhenDisconnected { get; set; } = true;
 
         protected override void OnInitialized()
@@ -66,7 +67,10 @@ namespace AlreBex.Web.Services.Navigation
 
         public void Dispose()
         {
-            viewModels.ForEach(v => v.Changed -= OnViewModelChanged);
+            if (DisposeWhenDisconnected)
+            {
+                viewModels.ForEach(v => v.Changed -= OnViewModelChanged);
+            }
             GC.SuppressFinalize(this);
         }
     }

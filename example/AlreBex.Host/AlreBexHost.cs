@@ -13,7 +13,6 @@ namespace AlreBex.Host;
 public sealed class AlreBexHost
 {
     public required HostDispatcher Dispatcher { get; init; }
-    public required HostVibrator Vibrator { get; init; }
     public required HostLauncher Launcher { get; init; }
     public required IMauiContext Context { get; init; }
     public App App { get; private set; } = null!;
@@ -25,11 +24,6 @@ public sealed class AlreBexHost
     /// The alerts shown, as "title : message".
     /// </summary>
     public List<string> Alerts { get; } = [];
-
-    /// <summary>
-    /// Answers an alert (title, message, accept, cancel); by default it accepts.
-    /// </summary>
-    public Func<string, string, string?, string?, bool> AnswerAlert { get; set; } = (_, _, _, _) => true;
 
     /// <summary>
     /// Registers the platform services (handed to MAUI's static APIs by Build), then builds the
@@ -68,7 +62,6 @@ public sealed class AlreBexHost
         host = new AlreBexHost
         {
             Dispatcher = dispatcher,
-            Vibrator = vibrator,
             Launcher = launcher,
             Context = new MauiContext(platform.Services),
         };
@@ -115,12 +108,14 @@ public sealed class AlreBexHost
         }
     }
 
+    /// <summary>
+    /// Every alert is accepted, as a user tapping its accept button would.
+    /// </summary>
     private bool Answer(AlertArguments alert)
     {
         Alerts.Add($"{alert.Title} : {alert.Message}");
-        var answer = AnswerAlert(alert.Title, alert.Message, alert.Accept, alert.Cancel);
-        Console.WriteLine($"[Alerte] {alert.Title} : {alert.Message} -> {(answer ? alert.Accept : alert.Cancel)}");
-        return answer;
+        Console.WriteLine($"[Alerte] {alert.Title} : {alert.Message} -> {alert.Accept}");
+        return true;
     }
 
     /// <summary>

@@ -194,15 +194,14 @@ public sealed class HostDeviceDisplay : IDeviceDisplay
 }
 
 /// <summary>
-/// Vibrations and haptic clicks are counted, as a device would feel them.
+/// No motor here: vibrations and haptic clicks are asked for and felt by nobody.
 /// </summary>
 public sealed class HostVibrator : IHapticFeedback, IVibration
 {
-    public int Count { get; private set; }
     public bool IsSupported => true;
-    public void Perform(HapticFeedbackType type) => Count++;
-    public void Vibrate() => Count++;
-    public void Vibrate(TimeSpan duration) => Count++;
+    public void Perform(HapticFeedbackType type) { }
+    public void Vibrate() { }
+    public void Vibrate(TimeSpan duration) { }
     public void Cancel() { }
 }
 

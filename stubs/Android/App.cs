@@ -1,4 +1,5 @@
-// Stand-in for the Android activity, window and intent members MainActivity uses.
+// Stand-in for the Android members MainActivity uses: Bundle, Uri, Intent, Color, Window, the
+// activity and its MauiAppCompatActivity base.
 namespace Android.OS
 {
     public class Bundle : Java.Lang.Object;
@@ -9,17 +10,9 @@ namespace Android.Net
     public class Uri : Java.Lang.Object
     {
         public string? Path { get; private init; }
-        public string? Scheme { get; private init; }
 
         public static Uri Parse(string uriString)
-        {
-            var isPath = System.IO.Path.IsPathRooted(uriString);
-            return new Uri
-            {
-                Scheme = isPath ? "file" : new System.Uri(uriString).Scheme,
-                Path = isPath ? uriString : new System.Uri(uriString).LocalPath,
-            };
-        }
+            => new() { Path = System.IO.Path.IsPathRooted(uriString) ? uriString : new System.Uri(uriString).LocalPath };
     }
 }
 
@@ -52,15 +45,16 @@ namespace Android.Graphics
 
 namespace Android.Views
 {
+    // No bars are drawn here: the colours set are not shown.
     public class Window : Java.Lang.Object
     {
-        public Android.Graphics.Color StatusBarColor { get; private set; }
-        public Android.Graphics.Color NavigationBarColor { get; private set; }
-        // Whether the bar icons are drawn dark, for a light bar.
-        public bool LightStatusBar { get; set; }
+        public void SetStatusBarColor(Android.Graphics.Color color)
+        {
+        }
 
-        public void SetStatusBarColor(Android.Graphics.Color color) => StatusBarColor = color;
-        public void SetNavigationBarColor(Android.Graphics.Color color) => NavigationBarColor = color;
+        public void SetNavigationBarColor(Android.Graphics.Color color)
+        {
+        }
     }
 }
 

@@ -6,20 +6,16 @@ namespace Android.Media
 {
     public enum AudioUsageKind { Media = 1 }
 
-    public enum AudioContentType { Speech = 1, Music = 2 }
+    public enum AudioContentType { Speech = 1 }
 
+    // The speaker plays every sound alike: the attributes are not kept.
     public class AudioAttributes : Java.Lang.Object
     {
-        public AudioUsageKind Usage { get; private set; }
-        public AudioContentType ContentType { get; private set; }
-
         public class Builder : Java.Lang.Object
         {
-            private readonly AudioAttributes attributes = new();
-
-            public Builder SetUsage(AudioUsageKind usage) { attributes.Usage = usage; return this; }
-            public Builder SetContentType(AudioContentType contentType) { attributes.ContentType = contentType; return this; }
-            public AudioAttributes Build() => attributes;
+            public Builder SetUsage(AudioUsageKind usage) => this;
+            public Builder SetContentType(AudioContentType contentType) => this;
+            public AudioAttributes Build() => new();
         }
     }
 
@@ -42,9 +38,9 @@ namespace Android.Media
         private Timer? endTimer;
         private bool released;
 
-        public AudioAttributes? Attributes { get; private set; }
-
-        public void SetAudioAttributes(AudioAttributes attributes) => Attributes = attributes;
+        public void SetAudioAttributes(AudioAttributes attributes)
+        {
+        }
 
         public void SetDataSource(string path)
         {
@@ -118,8 +114,6 @@ namespace Android.Media
 
     public enum Encoding { Pcm16bit = 2 }
 
-    public enum RecordState { Stopped = 1, Recording = 3 }
-
     /// <summary>
     /// The microphone: reads return the PCM of the WAV file named by ALREBEX_MICROPHONE_WAV (looped),
     /// or silence, no faster than real time; periodic notifications follow the frames read.
@@ -140,6 +134,7 @@ namespace Android.Media
         private int notificationPeriod;
         private IOnRecordPositionUpdateListener? listener;
         private readonly Stopwatch clock = new();
+        private bool recording;
 
         public AudioRecord(AudioSource audioSource, int sampleRateInHz, ChannelIn channelConfig, Encoding audioFormat, int bufferSizeInBytes)
         {
@@ -149,8 +144,6 @@ namespace Android.Media
         }
 
         public static int GetMinBufferSize(int sampleRateInHz, ChannelIn channelConfig, Encoding audioFormat) => sampleRateInHz / 10 * 2;
-
-        public RecordState RecordingState { get; private set; } = RecordState.Stopped;
 
         public void SetRecordPositionUpdateListener(IOnRecordPositionUpdateListener? listener) => this.listener = listener;
 
@@ -162,13 +155,13 @@ namespace Android.Media
 
         public void StartRecording()
         {
-            RecordingState = RecordState.Recording;
+            recording = true;
             clock.Start();
         }
 
         public int Read(byte[] audioData, int offsetInBytes, int sizeInBytes)
         {
-            if (RecordingState != RecordState.Recording) return -3;
+            if (!recording) return -3;
 
             // Waits until the clock has caught up with the frames asked for.
             var frames = sizeInBytes / 2;
@@ -192,7 +185,7 @@ namespace Android.Media
 
         public void Stop()
         {
-            RecordingState = RecordState.Stopped;
+            recording = false;
             clock.Stop();
         }
 

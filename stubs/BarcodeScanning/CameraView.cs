@@ -9,20 +9,16 @@ namespace BarcodeScanning
     {
         None = 0,
         QRCode = 1,
-        Code128 = 2,
-        Ean13 = 4,
-        DataMatrix = 8,
-        All = QRCode | Code128 | Ean13 | DataMatrix,
+        All = ~0,
     }
 
     public enum CameraFacing { Back, Front }
 
-    public enum CaptureQuality { Lowest, Low, Medium, High, Highest }
+    public enum CaptureQuality { Medium }
 
     public class BarcodeResult
     {
         public required string RawValue { get; init; }
-        public BarcodeFormats BarcodeFormat { get; init; }
     }
 
     public class OnDetectionFinishedEventArg : EventArgs
@@ -64,7 +60,7 @@ namespace BarcodeScanning
             var code = Environment.GetEnvironmentVariable("ALREBEX_CAMERA_CODE");
             var results = string.IsNullOrEmpty(code) || BarcodeSymbologies == BarcodeFormats.None
                 ? []
-                : new[] { new BarcodeResult { RawValue = code, BarcodeFormat = BarcodeSymbologies.HasFlag(BarcodeFormats.QRCode) ? BarcodeFormats.QRCode : BarcodeSymbologies } };
+                : new[] { new BarcodeResult { RawValue = code } };
             OnDetectionFinished?.Invoke(this, new OnDetectionFinishedEventArg { BarcodeResults = results });
         }
     }

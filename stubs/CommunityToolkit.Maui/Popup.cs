@@ -20,11 +20,6 @@ namespace CommunityToolkit.Maui.Views
             set => SetValue(CanBeDismissedByTappingOutsideOfPopupProperty, value);
         }
 
-        /// <summary>
-        /// The popup shown: its page and the task that completes when it closes.
-        /// </summary>
-        public ContentPage? HostPage => host;
-
         internal Task<object?> Open(Page parent)
         {
             result = new TaskCompletionSource<object?>();

@@ -44,12 +44,12 @@ public class WorkTests(ServiceFixture service)
     {
         service.Sql("DELETE FROM UserRights");
         var before = (AudioRecording.RecordsCount, AudioRecording.dictationDuration, AudioRecording.instructionDuration);
-        await service.PostAsync("RecordingToken", """{"logon":"jdupont","dictationDuration":30,"instructionDuration":5}""");
+        await service.PostAsync("RecordingToken", """{"dictationDuration":30,"instructionDuration":5}""");
         Assert.Equal(before, (AudioRecording.RecordsCount, AudioRecording.dictationDuration, AudioRecording.instructionDuration));
 
         service.Sql("INSERT INTO UserRights (Logon,[Right]) VALUES ('jdupont','Recording')");
-        await service.PostAsync("RecordingToken", """{"logon":"jdupont","dictationDuration":30,"instructionDuration":5}""");
-        await service.PostAsync("RecordingToken", """{"logon":"jdupont","dictationDuration":12,"instructionDuration":0}""");
+        await service.PostAsync("RecordingToken", """{"dictationDuration":30,"instructionDuration":5}""");
+        await service.PostAsync("RecordingToken", """{"dictationDuration":12,"instructionDuration":0}""");
 
         Assert.Equal(before.RecordsCount + 2, AudioRecording.RecordsCount);
         Assert.Equal(before.dictationDuration + 42, AudioRecording.dictationDuration);

@@ -52,6 +52,5 @@ public class MainActivity : MauiAppCompatActivity
         var dark = theme == AppTheme.Dark;
         window.SetStatusBarColor(Android.Graphics.Color.ParseColor(dark ? "#1F1F1F" : "#385992"));
         window.SetNavigationBarColor(Android.Graphics.Color.ParseColor(dark ? "#1F1F1F" : "#E0E0E0"));
-        window.LightStatusBar = !dark;
     }
 }

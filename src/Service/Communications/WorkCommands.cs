@@ -3,7 +3,7 @@ namespace AlreBex.Service.Communications
     /// <summary>
     /// A recording made on a recorder: its dictation and instruction lengths in seconds.
     /// </summary>
-    public record RecordingToken(string Logon, int DictationDuration, int InstructionDuration) : Command;
+    public record RecordingToken(int DictationDuration, int InstructionDuration) : Command;
 
     public record WorkstackRefreshToken(string Message = "") : Command;
 

@@ -51,14 +51,3 @@ namespace AlreBex.Converters
         public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
     }
 }
-
-namespace FontAwesome
-{
-    /// <summary>
-    /// Glyphs of the Font Awesome font (alias FAS).
-    /// </summary>
-    public static class FontAwesomeIcons
-    {
-        public const string Barcode = "\uf02a";
-    }
-}

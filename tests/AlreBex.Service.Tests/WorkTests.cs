@@ -70,35 +70,55 @@ public class WorkTests(ServiceFixture service)
     }
 
     [Fact]
-    public async Task Workstack_refresh_refills_the_work_list_then_stops_at_the_ambiguous_statement()
+    public async Task Workstack_refresh_rebuilds_the_work_lists_and_their_details()
     {
         service.Sql("""
-            DELETE FROM WorkList; DELETE FROM WorkList3; DELETE FROM Errorlog;
-            INSERT INTO WorkList (Id,DictationId,CreatedBy,PerformedBy,CreatedUTC,WorkFlowState,CMS_SendState) VALUES
-              ('W1','D1','jdupont','jdupont','2026-12-14 09:00:00','WorkStackEntered',''),
-              ('W2','D2','jdupont','jdupont','2026-12-14 10:00:00','WorkStackEntered','Sent'),
-              ('W3','D3','jdupont','jdupont','2026-12-14 11:00:00','Closed','')
+            DELETE FROM WorkList; DELETE FROM WorkList3; DELETE FROM WorkList7; DELETE FROM Errorlog; DELETE FROM DictationTopics; DELETE FROM MtInboundTest; DELETE FROM ResourceLinks;
+            INSERT INTO DictationTopics VALUES ('T1','2026-12-14 08:00:00','jdupont',2);
+            INSERT INTO MtInboundTest (Id,InboundReportId,ModifiedUtc,ReportTitle) VALUES ('W1','R1','2026-12-14 09:10:00','Compte rendu');
+            INSERT INTO ResourceLinks VALUES ('W1','patient','P1','R1',NULL);
+            INSERT INTO WorkList (Id,DictationId,CreatedBy,PerformedBy,CreatedUTC,WorkFlowState,CMS_SendState,DictationTopicId) VALUES
+              ('W1','D1','jdupont','jdupont','2026-12-14 09:00:00','WorkStackEntered','','T1'),
+              ('W2','D2','jdupont','jdupont','2026-12-14 10:00:00','WorkStackEntered','Sent','T1'),
+              ('W3','D3','jdupont','jdupont','2026-12-14 11:00:00','Closed','','T1')
             """);
 
-        var (status, _) = await service.PostAsync("WorkstackRefreshToken", """{"message":"rafraichir"}""");
+        var (status, body) = await service.PostAsync("WorkstackRefreshToken", """{"message":"rafraichir"}""");
 
-        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.True(status == HttpStatusCode.OK, body);
         Assert.Equal(["W1"], service.Sql("SELECT Id FROM WorkList3"));
-        // The WorkList7 statement groups by PerformedBy, a column of both WorkList and DictationTopics
-        // (the details statement reads DT.PerformedBy), and selects W.DictationId, which its CTE lacks.
-        Assert.Contains(service.Sql("SELECT Error FROM Errorlog"), e => e.Contains("ambiguous column name: PerformedBy"));
+        Assert.Equal(["D2|W2|Sent"], service.Sql("SELECT DictationId, Id, CMS_SendState FROM WorkList7"));
+        Assert.Equal(["W1|T1|Compte rendu"], service.Sql("SELECT Id, na, ReportTitle FROM WorkListDetails"));
+        Assert.Empty(service.Sql("SELECT Error FROM Errorlog"));
     }
 
     [Fact]
-    public async Task Dictation_data_list_answers_empty_without_parameters_and_reports_its_sql_errors()
+    public async Task Dictation_data_list_reads_the_sending_list_and_reports_its_sql_errors()
     {
         var empty = await service.PostAsync("GetDictationDataListRequest", """{"parameters":{}}""");
         Assert.Equal("""{"dataListColumns":[],"results":[]}""", empty.Body);
 
-        // Ordered by job creation time, the sending list's sub-query groups by PerformedBy, held by WorkList and DictationTopics.
+        service.Sql("""
+            DELETE FROM WorkList; DELETE FROM Users; DELETE FROM DictationTopics; DELETE FROM Sites;
+            INSERT INTO Users VALUES ('jdupont','Jean','Dupont',0);
+            INSERT INTO Sites VALUES (3,'Clinique Nord');
+            INSERT INTO DictationTopics VALUES ('T1','2026-12-14 08:00:00','jdupont',2);
+            INSERT INTO WorkList (Id,DictationId,CreatedBy,PerformedBy,CreatedUTC,WorkFlowState,CMS_SendState,DictationTopicId,SiteId) VALUES
+              ('W2','D2','jdupont','jdupont','2026-12-14 10:00:00','WorkStackEntered','Sent','T1',3),
+              ('W3','D3','jdupont','jdupont','2026-12-14 11:00:00','WorkStackEntered','Draft','T1',3)
+            """);
+
+        // Ordered by job and dictation creation time, with no status filter: one line per author and topic.
         var byCreation = await service.PostAsync("GetDictationDataListRequest", """{"parameters":{"JobOrder":"JOBREPORTCREATEDUTC","DictationOrder":"DICTATIONCREATEDUTC","ViewCriteria":""}}""");
-        Assert.Equal(HttpStatusCode.InternalServerError, byCreation.Status);
-        Assert.Contains("ambiguous column name: PerformedBy", byCreation.Body);
+        Assert.True(byCreation.Status == HttpStatusCode.OK, byCreation.Body);
+        var line = Assert.Single(JsonDocument.Parse(byCreation.Body).RootElement.GetProperty("results").EnumerateArray());
+        Assert.Equal("Jean Dupont/2", line.GetProperty("Body").GetString());
+        Assert.Equal("2026-12-14 11:00:00", line.GetProperty("CreatedUTC").GetString());
+
+        // Another dictation order reads the union sub-query alone, its work-flow state given as a value.
+        var byUnion = await service.PostAsync("GetDictationDataListRequest", """{"parameters":{"JobOrder":"JOBREPORTCREATEDUTC","WorkFlowState":"WorkStackEntered","ViewCriteria":""}}""");
+        Assert.True(byUnion.Status == HttpStatusCode.OK, byUnion.Body);
+        Assert.Contains("EKranDictationCreatedUTC", byUnion.Body);
 
         // Any other job order reads the WDL test query, whose table does not exist.
         var other = await service.PostAsync("GetDictationDataListRequest", """{"parameters":{"ViewCriteria":"","TableSubQuery":"SELECT 1"}}""");

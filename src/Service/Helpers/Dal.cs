@@ -162,6 +162,12 @@ namespace AlreBex.Service.Helpers
                     columnType = Nullable.GetUnderlyingType(columnType);
                 }
 
+                // A DateOnly value is stored as its text (see below)
+                if (columnType == typeof(DateOnly))
+                {
+                    columnType = typeof(string);
+                }
+
                 // Add a column to the DataTable based on the model property
                 dataTable.Columns.Add(columnName, columnType);
             }

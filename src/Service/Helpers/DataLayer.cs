@@ -35,12 +35,17 @@ namespace AlreBex.Service
             });
 
             /// <summary>
-            /// Fills the table with the rows of the query, column by column in order.
+            /// Fills the table with the rows of the query, column by column in order: as many of
+            /// the table's first columns as the query has.
             /// </summary>
             public Task SelectAsync(string sql) => Task.Run(() =>
             {
                 using var connection = dataLayer.OpenConnection();
-                SQLiteScriptExecutor.RunScript(connection, $"INSERT INTO [{tableName}] {sql}");
+                var statement = SQLite3.Prepare2(connection.Handle, sql);
+                var columnCount = SQLite3.ColumnCount(statement);
+                SQLite3.Finalize(statement);
+                var columns = connection.QueryScalars<string>($"SELECT name FROM pragma_table_info('{tableName}')").Take(columnCount);
+                SQLiteScriptExecutor.RunScript(connection, $"INSERT INTO [{tableName}] ({string.Join(", ", columns.Select(c => $"[{c}]"))}) {sql}");
             });
         }
     }

@@ -28,7 +28,7 @@ namespace AlreBex.Service.Helpers
             }
 
             // Create a new process
-            Process process = new();
+            using Process process = new();
 
             // Determine the OS and set up the command accordingly
             if (OperatingSystem.IsWindows())
@@ -38,21 +38,22 @@ namespace AlreBex.Service.Helpers
             else if (OperatingSystem.IsLinux())
             {
                 process.StartInfo.FileName = "bash";
-                process.StartInfo.Arguments = $"\"{scriptPath}\"";
+                process.StartInfo.ArgumentList.Add(scriptPath);
                 // Set the file permissions to make it executable on Linux
                 var chmodStartInfo = new ProcessStartInfo("chmod");
                 chmodStartInfo.ArgumentList.Add("+x");
                 chmodStartInfo.ArgumentList.Add(scriptPath);
-                await Process.Start(chmodStartInfo)!.WaitForExitAsync();
+                using var chmod = Process.Start(chmodStartInfo)!;
+                await chmod.WaitForExitAsync();
             }
 
             // Pass parameters as arguments if any are provided
             if (parameters != null && parameters.Count > 0)
             {
-                var quotedParameters = string.Join(" ", parameters.Select(p => $"\"{p?.Replace("\"", string.Empty)}\""));
-                process.StartInfo.Arguments = string.IsNullOrEmpty(process.StartInfo.Arguments)
-                    ? quotedParameters
-                    : $"{process.StartInfo.Arguments} {quotedParameters}";
+                foreach (var parameter in parameters)
+                {
+                    process.StartInfo.ArgumentList.Add(parameter?.Replace("\"", string.Empty) ?? string.Empty);
+                }
             }
 
             // Let standard output and error go to the console

@@ -38,16 +38,17 @@ namespace AlreBex.Service.Helpers
             public void Dispose() => DataTable?.Dispose();
         }
 
-        public static SqlResult RunSqlWithTransform(DataLayer dataLayer, string sql)
+        public static SqlResult RunSqlWithTransform(DataLayer dataLayer, string sql, IReadOnlyDictionary<string, string>? parameters = null)
         {
             using var connection = dataLayer.OpenConnection();
-            return new SqlResult { DataTable = RunScript(connection, sql).FirstOrDefault() };
+            return new SqlResult { DataTable = RunScript(connection, sql, parameters).FirstOrDefault() };
         }
 
         /// <summary>
-        /// Runs each statement of the script and returns the rows of those that give rows.
+        /// Runs each statement of the script and returns the rows of those that give rows. Named
+        /// parameters (@Name) take their values from the parameters given.
         /// </summary>
-        public static List<DataTable> RunScript(SQLiteConnection connection, string script)
+        public static List<DataTable> RunScript(SQLiteConnection connection, string script, IReadOnlyDictionary<string, string>? parameters = null)
         {
             var tables = new List<DataTable>();
             var rest = script;
@@ -64,6 +65,14 @@ namespace AlreBex.Service.Helpers
                     if (statement.IsInvalid)
                     {
                         continue;
+                    }
+
+                    for (var i = 1; parameters != null && i <= raw.sqlite3_bind_parameter_count(statement); i++)
+                    {
+                        if (parameters.TryGetValue(raw.sqlite3_bind_parameter_name(statement, i).utf8_to_string(), out var value))
+                        {
+                            raw.sqlite3_bind_text(statement, i, value);
+                        }
                     }
 
                     var columnCount = raw.sqlite3_column_count(statement);

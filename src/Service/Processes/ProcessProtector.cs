@@ -1,30 +1,25 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using AlreBex.Service.Processes;
 
 namespace AlreBex.Service.Processes;
 public static class ProcessProtector
 {
-    private static readonly Dictionary<string, Stopwatch> stopWatchs = [];
-    private static readonly Dictionary<string, SemaphoreSlim> semaphorePool = [];
+    private static readonly ConcurrentDictionary<string, Stopwatch> stopWatchs = new();
+    private static readonly ConcurrentDictionary<string, SemaphoreSlim> semaphorePool = new();
 
     private static void CreateIfNotExists(string semaphoreName)
     {
-        if (stopWatchs.TryGetValue(semaphoreName, out var _) == false)
-        {
-            stopWatchs[semaphoreName] = Stopwatch.StartNew();
-        }
+        stopWatchs.GetOrAdd(semaphoreName, _ => Stopwatch.StartNew());
 
-        if (semaphorePool.TryGetValue(semaphoreName, out var _) == false)
-        {
-            semaphorePool[semaphoreName] = new SemaphoreSlim(1, 1); // Max 1 task at once
-        }
+        semaphorePool.GetOrAdd(semaphoreName, _ => new SemaphoreSlim(1, 1)); // Max 1 task at once
     }
 
     // Calculate elapsed time with higher precision (microseconds)
-    private static int GetMicrosecondsElapsedTime(string semaphoreName)
+    private static long GetMicrosecondsElapsedTime(string semaphoreName)
     {
         var stopwatch = stopWatchs[semaphoreName];
-        return (int)((stopwatch.ElapsedTicks * 1_000_000) / Stopwatch.Frequency);
+        return (long)stopwatch.Elapsed.TotalMicroseconds;
     }
 
     public static async Task<bool> WaitForProcessIfIsRungingAsync(string semaphoreName)

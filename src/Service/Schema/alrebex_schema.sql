@@ -17,7 +17,9 @@ CREATE TABLE IF NOT EXISTS ResourceLinks (ResourceLinkId TEXT, ResourceType TEXT
 
 CREATE TABLE IF NOT EXISTS WorkList (Id TEXT, DictationId TEXT, CreatedBy TEXT, PerformedBy TEXT, CreatedUTC TEXT, ModifiedUTC TEXT, Duration INTEGER, SiteId INTEGER, SiteTitle TEXT, DictationTopicId TEXT, ResourceLinkId TEXT, WorkFlowState TEXT, CMS_SendState TEXT, Orphan TEXT DEFAULT 'No', Removed TEXT DEFAULT 'No', Moved TEXT DEFAULT 'No');
 CREATE TABLE IF NOT EXISTS WorkList3 (Id TEXT, DictationId TEXT, CreatedBy TEXT, PerformedBy TEXT, CreatedUTC TEXT, ModifiedUTC TEXT, Duration INTEGER, SiteId INTEGER, SiteTitle TEXT, DictationTopicId TEXT, ResourceLinkId TEXT, WorkFlowState TEXT, CMS_SendState TEXT, Orphan TEXT, Removed TEXT, Moved TEXT);
-CREATE TABLE IF NOT EXISTS WorkList7 (DictationId TEXT, CreatedUTC TEXT, ModifiedUTC TEXT, Duration INTEGER, CreatedBy TEXT, Id TEXT, PerformedBy TEXT, SiteTitle TEXT, wlCount INTEGER, DictCreatedUTC TEXT, WorkFlowState TEXT, CMS_SendState TEXT);
+-- The workstack refresh fills WorkList7's first columns; the data list also reads an entry's site, patient and variation.
+CREATE TABLE IF NOT EXISTS WorkList7 (DictationId TEXT, CreatedUTC TEXT, ModifiedUTC TEXT, Duration INTEGER, CreatedBy TEXT, Id TEXT, PerformedBy TEXT, SiteTitle TEXT, wlCount INTEGER, DictCreatedUTC TEXT, WorkFlowState TEXT, CMS_SendState TEXT,
+    SiteId INTEGER, CenId TEXT, WariId TEXT, Wariancja TEXT, Pesel TEXT);
 
 CREATE TABLE IF NOT EXISTS MtInboundTest (Id TEXT, InboundReportId TEXT, WorkflowStatus TEXT, PredefinedReportId TEXT, VersionNo INTEGER, DictationText TEXT, DictationSize INTEGER, PrintableText TEXT, ReportTitle TEXT, NumberOfLines INTEGER, DocxContent BLOB, TxtContent TEXT, AdditionalInfo TEXT, WorkDescription TEXT, TemplateName TEXT, FirstLetter TEXT, SignLevels INTEGER, ModifiedUtc TEXT, CustomDictatorCode TEXT, CustomDictatorDestinationCode TEXT, ImageContent BLOB, AudioContent BLOB);
 -- A report copied into MtReport was created when it was last written: CreatedUtc follows ModifiedUtc.

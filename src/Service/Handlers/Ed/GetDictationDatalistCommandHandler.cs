@@ -73,18 +73,18 @@ SELECT
     'Unable to load request' AS Body, 
     CAST(0 as int) AS BodyWasModified, 
     CASE
-        WHEN CMS_SendState = 'Draft' THEN 'Draft'
-        WHEN CMS_SendState = 'Sent'  THEN 'Sent'
-        WHEN CMS_SendState = 'Sending' THEN 'Sending'
-        WHEN CMS_SendState = 'Error' THEN 'Error'
+        WHEN U7.CMS_SendState = 'Draft' THEN 'Draft'
+        WHEN U7.CMS_SendState = 'Sent'  THEN 'Sent'
+        WHEN U7.CMS_SendState = 'Sending' THEN 'Sending'
+        WHEN U7.CMS_SendState = 'Error' THEN 'Error'
         ELSE ''
     END AS SendState,
     2 AS Priority, 
     CASE
-        WHEN CMS_SendState = 'Draft' THEN 4
-        WHEN CMS_SendState = 'Sent'  THEN 4
-        WHEN CMS_SendState = 'Sending'  THEN 4
-        WHEN CMS_SendState = 'Error' THEN 1
+        WHEN U7.CMS_SendState = 'Draft' THEN 4
+        WHEN U7.CMS_SendState = 'Sent'  THEN 4
+        WHEN U7.CMS_SendState = 'Sending'  THEN 4
+        WHEN U7.CMS_SendState = 'Error' THEN 1
         ELSE 0
     END AS Status,
     Wariancja AS IdentValue,
@@ -102,7 +102,7 @@ FROM (SELECT * FROM WorkList7 WHERE NULLIF(CMS_SendState, '') IS NOT NULL AND Wo
 LEFT OUTER JOIN WorkList3 U3 ON U3.Id = U7.Id 
 LEFT OUTER JOIN Users U ON U7.CreatedBy = U.Logon 
 LEFT OUTER JOIN Patients U5 ON U7.CenId = U5.CenId 
-WHERE @Where U7.SiteId = @SiteId AND (U7.CMS_SendState LIKE 'Sen%' OR U7.CMS_SendState LIKE 'Dra%' OR U7.CMS_SendState LIKE 'Err%')";
+WHERE @Where U7.SiteId = @siteIdValue AND (U7.CMS_SendState LIKE 'Sen%' OR U7.CMS_SendState LIKE 'Dra%' OR U7.CMS_SendState LIKE 'Err%')";
 
             public static string SEE_GetDictationWorkstackReportSendingListSubQuery
                 => @"
@@ -171,7 +171,7 @@ FROM
     ), wlLine AS (
         SELECT MAX(W.CreatedUTC) AS LastCreatedUTC,
                MAX(W.ModifiedUTC) AS LastModifedUTC,
-               PerformedBy || '__' || CreatedBy || '__' || S.Title || '__' || strftime('%Y-%m-%d %H:%M:%S', datetime(DT.CreatedUtc, 'localtime')) AS wlKey,
+               W.PerformedBy || '__' || CreatedBy || '__' || S.Title || '__' || strftime('%Y-%m-%d %H:%M:%S', datetime(DT.CreatedUtc, 'localtime')) AS wlKey,
                W.CreatedBy,
                W.DictationId,
                W.Duration,
@@ -181,10 +181,9 @@ FROM
         LEFT OUTER JOIN Sites S ON W.SiteId = S.Id
         WHERE W.WorkFlowState = 'WorkStackEntered'
           AND NULLIF(W.CMS_SendState, '') IS NOT NULL
-        GROUP BY PerformedBy, CreatedBy, S.Title, strftime('%Y-%m-%d %H:%M:%S', datetime(DT.CreatedUtc, 'localtime'))
+        GROUP BY W.PerformedBy, CreatedBy, S.Title, strftime('%Y-%m-%d %H:%M:%S', datetime(DT.CreatedUtc, 'localtime'))
     )
     SELECT L.CreatedBy,
-           L.CreatedUTC,
            L.DictationId,
            L.LastCreatedUTC AS CreatedUTC,
            L.LastModifedUTC AS ModifiedUTC,
@@ -310,8 +309,8 @@ SELECT
     NULL AS IdentTask, 
     NULL AS Undeliverable
 FROM BAD_SERVICE U13
-WHERE @Where U14.JobId = @JobId 
-ORDER BY U14.SourceSelectorDescription";
+WHERE @Where U13.WorkListedJobId = @JobId 
+ORDER BY U13.WorkListedSourceForSee";
         }
 
         public async Task<GetDictationDataListResponse> HandleAsync(GetDictationDataListRequest inputCommand)
@@ -368,7 +367,8 @@ ORDER BY U14.SourceSelectorDescription";
                     : Query.SEE_GetDictationWorkstackReportSendingListSubQueryUnion
                 : inputCommand.Parameters[GetDictationDataListRequest.TableSubQueryKey]!;
 
-            tableSubQueryName = tableSubQueryName.Replace(Query.SEE_GetDictationWorkstackReportSendingListSubQueryUnion, @$"
+            // The union sub-query is joined with UNION to a query that it follows, never alone.
+            tableSubQueryName = tableSubQueryName == Query.SEE_GetDictationWorkstackReportSendingListSubQueryUnion ? tableSubQueryName : tableSubQueryName.Replace(Query.SEE_GetDictationWorkstackReportSendingListSubQueryUnion, @$"
 UNION
 {Query.SEE_GetDictationWorkstackReportSendingListSubQueryUnion}");
 
@@ -387,12 +387,14 @@ UNION
                 .Replace("@SdTypeFilter", (entryTypeFilter != "''") ? $"EntryType LIKE '{entryTypeFilter.Replace("'", "''")}' AND" : "")
                 .Replace("@SdStatusFilter", (statusFilterValue != "'1'") ? $"Status IN {statusFilterValue.Replace("'", "''")} AND" : "");
 
-            // Apply common replacements
-            query = query
-                .Replace("@WorkFlowState", workFlowState)
-                .Replace("@siteIdValue", siteFilter)
-                .Replace("@operatorIdValue", operatorFilter)
-                .Replace("@JobId", jobId);
+            // Common values go to the query as parameters, their SQL quotes dropped
+            var parameters = new Dictionary<string, string>
+            {
+                ["@WorkFlowState"] = workFlowState.Trim('\''),
+                ["@siteIdValue"] = siteFilter.Trim('\''),
+                ["@operatorIdValue"] = operatorFilter.Trim('\''),
+                ["@JobId"] = jobId.Trim('\''),
+            };
 
             // Prepare the response
             var response = new GetDictationDataListResponse();
@@ -400,7 +402,7 @@ UNION
             try
             {
                 // Execute SQL with result transformation
-                using var result = RunSqlWithTransform(DataLayer.GetDataLayerMsSql(), query);
+                using var result = RunSqlWithTransform(DataLayer.GetDataLayerMsSql(), query, parameters);
                 if (result.DataTable != null)
                 {
                     response.DataListColumns = result.DataTable.Columns.Cast<DataColumn>()

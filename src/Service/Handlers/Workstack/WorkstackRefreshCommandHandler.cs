@@ -47,6 +47,7 @@ WITH wl AS
 (
 	SELECT 
 		W.CreatedBy,
+		W.DictationId,
 		W.Id,
 		MAX(W.CreatedUTC) AS CreatedUTC,
 		MAX(W.ModifiedUTC) AS ModifiedUTC,
@@ -73,7 +74,7 @@ WITH wl AS
 	) W 
 	LEFT OUTER JOIN DictationTopics DT ON (W.DictationTopicId=DT.Id)
 	LEFT OUTER JOIN Sites S ON W.SiteId = S.Id
-	GROUP BY PerformedBy, CreatedBy, S.Title, strftime('%Y-%m-%d %H:%M:%S',datetime(DT.CreatedUtc, 'localtime'))
+	GROUP BY W.PerformedBy, CreatedBy, S.Title, strftime('%Y-%m-%d %H:%M:%S',datetime(DT.CreatedUtc, 'localtime'))
 ) 	
 SELECT 
 	W.DictationId AS ""DictationId"", 
@@ -190,6 +191,7 @@ LEFT OUTER JOIN Patients p ON (wl.ResourceLinkId = p.PatientId)");
 
             Console.WriteLine("Error refreshing workstack: " + ex.Message);
             Console.WriteLine("Error refreshing workstack: " + ex.StackTrace);
+            throw;
         }
         finally
         {

@@ -44,6 +44,8 @@ public class PageTests(ServiceFixture service) : IDisposable
         page.Find("#return-btn").Click();
         Assert.EndsWith(NavigationManager.BackupMenu, context.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri);
         context.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().NavigateTo("/backup");
+        page.Find("input.form-control").KeyDown("Backspace");
+        Assert.EndsWith("/backup", context.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri);
         page.Find("input.form-control").KeyDown("Escape");
         Assert.EndsWith(NavigationManager.BackupMenu, context.Services.GetRequiredService<Microsoft.AspNetCore.Components.NavigationManager>().Uri);
     }

@@ -21,7 +21,7 @@ public partial class BackupView() : DisposableComponent
 
     void HandleKeyDown(KeyboardEventArgs args)
     {
-        if (args.Key == "Backspace" || args.Key == "Escape")
+        if (args.Key == "Escape")
         {
             Nav.Redirect(NavigationManager.BackupMenu);
         }

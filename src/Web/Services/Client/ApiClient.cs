@@ -25,7 +25,15 @@ namespace AlreBex.Web.Services.Client
                 {
                     var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     var endpoint = new IPEndPoint(IPAddress.Loopback, SHARED_CONSTANTS.INTERPROCESS_SOCKET_PORT);
-                    await socket.ConnectAsync(endpoint, cancellationToken);
+                    try
+                    {
+                        await socket.ConnectAsync(endpoint, cancellationToken);
+                    }
+                    catch
+                    {
+                        socket.Dispose();
+                        throw;
+                    }
                     return new NetworkStream(socket, ownsSocket: true);
                 }
             };

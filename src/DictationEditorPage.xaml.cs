@@ -650,8 +650,8 @@ public partial class DictationEditorPage : ContentPage
             // modal is closed, and the editor stays open.
             if (newSettings == null && result == null)
             {
-                dictationEndingPageShown = false;
                 await Navigation.PopModalAsync();
+                dictationEndingPageShown = false;
                 IsWaiting = false;
                 return;
             }
@@ -691,6 +691,12 @@ public partial class DictationEditorPage : ContentPage
         catch (Exception ex)
         {
             Console.WriteLine("Erreur lors de la mise à jour de l'objet dictation : " + ex.Message);
+            // The editor stays open with what could not be saved; only the ending page closes.
+            if (Navigation.ModalStack.Count > 0)
+            {
+                await Navigation.PopModalAsync();
+            }
+            await DisplayAlert("Erreur", "La dictée n'a pas pu être enregistrée : " + ex.Message, "OK");
         }
         finally
         {
@@ -732,7 +738,8 @@ public partial class DictationEditorPage : ContentPage
         try
         {
             // Each save step has its own try. A failure in the object update or in one audio file
-            // is logged and does not block the others.
+            // is logged and does not block the others, but a dictation recording that could not
+            // be kept stops the save, so the page is not closed as if it were saved.
             await DictationsManager.UpdateDictationAsync(currentDictation, invokeUpdated: true);
         }
         catch (Exception ex)
@@ -756,6 +763,10 @@ public partial class DictationEditorPage : ContentPage
         catch (Exception ex)
         {
             Console.WriteLine("Erreur lors de la sauvegarde du fichier de dictée : " + ex.Message);
+            if (File.Exists(dictationAudioService?.GetFinalFilePath()))
+            {
+                throw;
+            }
         }
 
         // Sauvegarde le fichier d'instruction

@@ -409,9 +409,6 @@ namespace AlreBex.Services
 
         public static async Task TrySendDictationAsync(Dictation dictation)
         {
-            // Read by the auto-send loop, which waits while a send is running.
-            isSending = true;
-
             string dictationFileName = dictation.UId.ToString();
             string dictationFileNameOnly = dictationFileName + ".wav";
             string instructionFileNameOnly = dictationFileName + "-i.wav";
@@ -431,6 +428,9 @@ namespace AlreBex.Services
                 await UpdateDictationAsync(dictation, true);
                 return;
             }
+
+            // Read by the auto-send loop, which waits while a send is running.
+            isSending = true;
 
             try
             {

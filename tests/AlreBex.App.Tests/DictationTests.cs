@@ -105,6 +105,14 @@ public class DictationTests(HostFixture app)
         await Task.Delay(300);
         await app.Ui(() => editor.FindByName<Button>("RewindButton").SendReleased());
         Assert.InRange(await app.Ui(() => editor.FindByName<Slider>("AudioSlider").Value), 0, recorded - 500);
+        // Paused, moved, then played again: playback goes on from where it was moved to.
+        var audio = await app.Ui(() => Reflect.Field<AudioService>(editor, "currentAudioService"));
+        await app.Ui(() => { audio.SetPosition(0); audio.PlayAudio(); });
+        await Task.Delay(800);
+        await app.Ui(() => { audio.PausePlaying(); audio.SetPosition(100); audio.PlayAudio(); });
+        await Task.Delay(300);
+        Assert.InRange(await app.Ui(() => audio.Position), 100, 700);
+        await app.Ui(() => audio.StopPlaying());
         await app.Press(editor, "InstDictButton");
         Assert.Equal(AudioService.AudioType.Instruction, await app.Ui(() => Reflect.Field<AudioService>(editor, "currentAudioService").CurrentAudioType));
         await app.Press(editor, "InstDictButton");

@@ -220,7 +220,11 @@ namespace AlreBex.Services.Audio
         {
             if (player != null)
             {
-                playPosition = player.CurrentPosition;
+                // A paused player keeps the position taken at the pause or set since.
+                if (player.IsPlaying)
+                {
+                    playPosition = player.CurrentPosition;
+                }
                 player.Stop();
                 player.Release();
                 player = null;

@@ -40,8 +40,9 @@ namespace AlreBex.Platforms.Android.Helpers
             }
             catch (IOException)
             {
-                // Only IOException is wrapped; other failures propagate and the player is not
-                // released.
+                // Only IOException is wrapped, once the player is released; other failures
+                // propagate and the player is not released.
+                player.Release();
                 throw new Exception("AudioPlayerHelper: Error reading the audio file.");
             }
 
@@ -68,6 +69,7 @@ namespace AlreBex.Platforms.Android.Helpers
             }
             catch (IOException)
             {
+                player.Release();
                 throw new Exception("AudioPlayerHelper: Error creating the MediaPlayer.");
             }
             return player;

@@ -44,7 +44,7 @@ namespace AlreBex.Service
                 var statement = SQLite3.Prepare2(connection.Handle, sql);
                 var columnCount = SQLite3.ColumnCount(statement);
                 SQLite3.Finalize(statement);
-                var columns = connection.QueryScalars<string>($"SELECT name FROM pragma_table_info('{tableName}')").Take(columnCount);
+                var columns = connection.QueryScalars<string>("SELECT name FROM pragma_table_info(?)", tableName).Take(columnCount);
                 SQLiteScriptExecutor.RunScript(connection, $"INSERT INTO [{tableName}] ({string.Join(", ", columns.Select(c => $"[{c}]"))}) {sql}");
             });
         }

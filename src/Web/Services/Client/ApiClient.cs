@@ -51,13 +51,13 @@ namespace AlreBex.Web.Services.Client
             //To avoid HTTP/1.0 readability issue on server side
             if (commandInstance is HttpContent)
             {
-                HttpRequestMessage HttpRequestMessageMP = new(HttpMethod.Post, apiOptions.BaseUrl + "core/v1/" + commandInstance.CommandId);
-                HttpRequestMessageMP.Version = new Version(1, 1);
-                HttpRequestMessageMP.VersionPolicy = HttpVersionPolicy.RequestVersionOrHigher;
+                HttpRequestMessage contentRequest = new(HttpMethod.Post, apiOptions.BaseUrl + "core/v1/" + commandInstance.CommandId);
+                contentRequest.Version = new Version(1, 1);
+                contentRequest.VersionPolicy = HttpVersionPolicy.RequestVersionOrHigher;
 
-                HttpRequestMessageMP.Content = commandInstance as HttpContent;
+                contentRequest.Content = commandInstance as HttpContent;
 
-                return HttpRequestMessageMP;
+                return contentRequest;
             }
 
             var request = new HttpRequestMessage(HttpMethod.Post, commandInstance.CommandId);

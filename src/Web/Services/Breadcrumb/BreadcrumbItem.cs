@@ -7,10 +7,4 @@ namespace AlreBex.Web.Services.Breadcrumb
         public string? Icon { get; set; }
         public Action? Action { get; set; }
     }
-
-    public partial class BreadcrumbService
-    {
-        // The admin menu's crumb redraws the trail it heads.
-        private void AdminMenuRefresh() => SetTrunkBreadcrumb();
-    }
 }

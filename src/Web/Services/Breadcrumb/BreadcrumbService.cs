@@ -20,27 +20,30 @@ namespace AlreBex.Web.Services.Breadcrumb
             { 
                 Text = PageConfig.FolderConfiguration.PageTitle, 
                 Url = NavigationManager.FolderConfiguration, 
-                Icon = "fas fa-folder-gear" 
+                Icon = PageConfig.FolderConfiguration.Icon 
             },
             new () 
             { 
                 Text = PageConfig.Backup.PageTitle, 
                 Url = NavigationManager.Backup, 
-                Icon = "fas fa-database" 
+                Icon = PageConfig.Backup.Icon 
             },
             new () 
             { 
                 Text = PageConfig.Dictations.PageTitle, 
                 Url = NavigationManager.Dictations, 
-                Icon = "fas fa-microphone" 
+                Icon = PageConfig.Dictations.Icon 
             },
             new () 
             { 
                 Text = PageConfig.ScriptExecution.PageTitle, 
                 Url = NavigationManager.ScriptExecution, 
-                Icon = "fas fa-terminal" 
+                Icon = PageConfig.ScriptExecution.Icon 
             }
         ];
+
+        // The admin menu's crumb redraws the trail it heads.
+        private void AdminMenuRefresh() => SetTrunkBreadcrumb();
 
         public void SetTrunkBreadcrumb()
         {

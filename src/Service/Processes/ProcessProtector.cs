@@ -1,16 +1,15 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using AlreBex.Service.Processes;
 
 namespace AlreBex.Service.Processes;
 public static class ProcessProtector
 {
-    private static readonly ConcurrentDictionary<string, Stopwatch> stopWatchs = new();
+    private static readonly ConcurrentDictionary<string, Stopwatch> stopwatches = new();
     private static readonly ConcurrentDictionary<string, SemaphoreSlim> semaphorePool = new();
 
     private static void CreateIfNotExists(string semaphoreName)
     {
-        stopWatchs.GetOrAdd(semaphoreName, _ => Stopwatch.StartNew());
+        stopwatches.GetOrAdd(semaphoreName, _ => Stopwatch.StartNew());
 
         semaphorePool.GetOrAdd(semaphoreName, _ => new SemaphoreSlim(1, 1)); // Max 1 task at once
     }
@@ -18,11 +17,11 @@ public static class ProcessProtector
     // Calculate elapsed time with higher precision (microseconds)
     private static long GetMicrosecondsElapsedTime(string semaphoreName)
     {
-        var stopwatch = stopWatchs[semaphoreName];
+        var stopwatch = stopwatches[semaphoreName];
         return (long)stopwatch.Elapsed.TotalMicroseconds;
     }
 
-    public static async Task<bool> WaitForProcessIfIsRungingAsync(string semaphoreName)
+    public static async Task<bool> WaitForProcessIfIsRunningAsync(string semaphoreName)
     {
         CreateIfNotExists(semaphoreName);
 
@@ -44,7 +43,7 @@ public static class ProcessProtector
         CreateIfNotExists(semaphoreName);
 
         await semaphorePool[semaphoreName].WaitAsync(); // Wait until we can acquire the semaphore
-        stopWatchs[semaphoreName] = Stopwatch.StartNew(); // Start the stopwatch after acquiring access
+        stopwatches[semaphoreName] = Stopwatch.StartNew(); // Start the stopwatch after acquiring access
         Console.WriteLine($"{semaphoreName} Process Started [{DateTime.Now}]");
     }
 
@@ -52,9 +51,9 @@ public static class ProcessProtector
     {
         CreateIfNotExists(semaphoreName);
 
-        stopWatchs[semaphoreName].Stop(); // Stop the timer when the process is completed
-        var elapsedTimeMilliseconds = GetMicrosecondsElapsedTime(semaphoreName);
-        Console.WriteLine($"{semaphoreName} Process Ended [{DateTime.Now}] elapsed time {elapsedTimeMilliseconds:D4} microseconds.");
+        stopwatches[semaphoreName].Stop(); // Stop the timer when the process is completed
+        var elapsedTimeMicroseconds = GetMicrosecondsElapsedTime(semaphoreName);
+        Console.WriteLine($"{semaphoreName} Process Ended [{DateTime.Now}] elapsed time {elapsedTimeMicroseconds:D4} microseconds.");
 
         // we need the process to wait for 1 second after releasing the semaphore
         // so that another thread waiting for this one have the time to start with a condition we can check.

@@ -17,7 +17,7 @@ public class WorkstackRefreshCommandHandler : CommandHandler<WorkstackRefreshTok
         }
 
         // We must wait for no more requests being handled while database is cleared for preventing database already in use exceptions.
-        await ProcessProtector.WaitForProcessIfIsRungingAsync(ProcessSteps.CommandHandlingSteps.UpdateDatabase);
+        await ProcessProtector.WaitForProcessIfIsRunningAsync(ProcessSteps.CommandHandlingSteps.UpdateDatabase);
 
 
         await ProcessProtector.StartProcessAsync(ProcessSteps.CommandHandlingSteps.UpdateDatabase);

@@ -4,13 +4,13 @@ namespace AlreBex.Service.Helpers
 {
     public static class FileHelper
     {
-        public static void ReplaceLiquidPlaceholders(List<string> usefulLines, Dictionary<string, string> PlaceholdersToValue)
+        public static void ReplaceLiquidPlaceholders(List<string> usefulLines, Dictionary<string, string> placeholdersToValue)
         {
             // Iterate through the lines and replace placeholders dynamically
             for (int i = 0; i < usefulLines.Count; i++)
             {
                 // Replace all placeholders found in the line
-                foreach (var pair in PlaceholdersToValue)
+                foreach (var pair in placeholdersToValue)
                 {
                     usefulLines[i] = usefulLines[i].Replace($"@{pair.Key}@", pair.Value);
                 }

@@ -42,8 +42,7 @@ ON U.Logon = P.Logon";
         {
             Console.WriteLine("Starting backup...");
 
-            var backupDirectory = DbFileHelper.GetNewBackupFilePath(command.BackupDirectory);
-            var createDatabasePasswordBackup = command.CreateDatabasePasswordBackup;
+            var backupFilePath = DbFileHelper.GetNewBackupFilePath(command.BackupDirectory);
             var createPasswordBackup = command.CreatePasswordBackup;
             var password = command.Password;
 
@@ -53,7 +52,7 @@ ON U.Logon = P.Logon";
             await sqlExecutor.ExecuteSqlAsync(@$"
 PRAGMA defer_foreign_keys = on;
 PRAGMA foreign_keys = on;
-ATTACH DATABASE '{backupDirectory?.Replace("'", "''")}' AS Backup KEY '{password?.Replace("'", "''")}';
+ATTACH DATABASE '{backupFilePath?.Replace("'", "''")}' AS Backup KEY '{password?.Replace("'", "''")}';
 
 ");
             // confirm password encoding
@@ -81,7 +80,7 @@ PRAGMA cipher_hmac_algorithm = HMAC_SHA256;
                 await dataManager.InsertIntoAsync("UserRights", rights);
                 await dataManager.InsertIntoAsync("Sites", sites);
 
-                Console.WriteLine($"Backup users, user rights, and sites completed: {backupDirectory}");
+                Console.WriteLine($"Backup users, user rights, and sites completed: {backupFilePath}");
             }
             catch (Exception ex)
             {

@@ -357,18 +357,18 @@ ORDER BY U13.WorkListedSourceForSee";
                 GetDictationDataListRequest.OrderJobReportCreatedUtcName);
 
             // Build SQL dynamically
-            string tableName = (jobOrderBy == GetDictationDataListRequest.OrderJobReportCreatedUtcName)
+            string queryTemplate = (jobOrderBy == GetDictationDataListRequest.OrderJobReportCreatedUtcName)
                 ? Query.SEE_GetDictationWorkstackReportSendingList2
                 : Query.GetDictationWdlTest;
 
-            string tableSubQueryName = (jobOrderBy == GetDictationDataListRequest.OrderJobReportCreatedUtcName)
+            string tableSubQuery = (jobOrderBy == GetDictationDataListRequest.OrderJobReportCreatedUtcName)
                 ? dictationOrderBy == GetDictationDataListRequest.OrderDictationReportCreatedUtcName
                     ? Query.SEE_GetDictationWorkstackReportSendingListSubQuery
                     : Query.SEE_GetDictationWorkstackReportSendingListSubQueryUnion
                 : inputCommand.Parameters[GetDictationDataListRequest.TableSubQueryKey]!;
 
             // The union sub-query is joined with UNION to a query that it follows, never alone.
-            tableSubQueryName = tableSubQueryName == Query.SEE_GetDictationWorkstackReportSendingListSubQueryUnion ? tableSubQueryName : tableSubQueryName.Replace(Query.SEE_GetDictationWorkstackReportSendingListSubQueryUnion, @$"
+            tableSubQuery = tableSubQuery == Query.SEE_GetDictationWorkstackReportSendingListSubQueryUnion ? tableSubQuery : tableSubQuery.Replace(Query.SEE_GetDictationWorkstackReportSendingListSubQueryUnion, @$"
 UNION
 {Query.SEE_GetDictationWorkstackReportSendingListSubQueryUnion}");
 
@@ -377,8 +377,8 @@ UNION
 
 
             // Replace placeholders in the main query
-            string query = tableName
-                .Replace("@Table", tableSubQueryName)
+            string query = queryTemplate
+                .Replace("@Table", tableSubQuery)
                 .Replace("@viewCriteria", orderClause)
                 .Replace("@OrderBy", dictationOrderBy)
                 .Replace("@Where", whereClause)

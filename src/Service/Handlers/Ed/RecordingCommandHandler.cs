@@ -17,12 +17,9 @@ namespace AlreBex.Service.Handlers.Ed
             {
                 if (AudioRecording.State == RecorderAuthorisationState.Authorised)
                 {
-
-                    var recordingToken = inputCommand;
-
-                    if (recordingToken is not null)
+                    if (inputCommand is not null)
                     {
-                        await AudioRecording.HandleRecordTokenAsync(recordingToken);
+                        await AudioRecording.HandleRecordTokenAsync(inputCommand);
                     }
 
 

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using AlreBex.Service.Communications;
 using AlreBex.Service.Helpers;
 using AlreBex.Service.Processes;
@@ -11,7 +10,6 @@ namespace AlreBex.Service.Handlers.FolderConfiguration
         public override async Task HandleAsync(CreateFolderConfigurationToken? inputCommand)
         {
             // launch script
-            var stopwatch = Stopwatch.StartNew();
             var commandDirectory = inputCommand?.Directory.Replace(@"\", "/");
 
             var arguments = new List<string>
@@ -20,7 +18,6 @@ namespace AlreBex.Service.Handlers.FolderConfiguration
                 commandDirectory
             };
             await FileHelper.RunFileAsync("create_folder_configuration", arguments);
-            stopwatch.Stop();
 
             await OssConduitLocator.GetOssConduit().DispatchServerCommandToClientAsync(inputCommand);
         }

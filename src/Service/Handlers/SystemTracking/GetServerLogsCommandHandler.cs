@@ -7,7 +7,7 @@ namespace AlreBex.Service.Handlers.SystemTracking
     {
         private static class Query
         {
-            public static string WorkstackReportSending
+            public static string ServerLogs
             => $@"
 SELECT 
     U2.id, 
@@ -137,7 +137,7 @@ WHERE snd.State = 2 OR snd.State = 1 AND Transfert <= CreatedUtc ";
             {
                 await Task.Run(() =>
                 {
-                    using var result = SQLiteScriptExecutor.RunSqlWithTransform(DataLayer.GetDataLayerForGenericServerLogsMsSql(), Query.WorkstackReportSending);
+                    using var result = SQLiteScriptExecutor.RunSqlWithTransform(DataLayer.GetDataLayerForGenericServerLogsMsSql(), Query.ServerLogs);
                     response = new GetLogsResponse();
 
                     if (result.DataTable == null)
@@ -152,7 +152,7 @@ WHERE snd.State = 2 OR snd.State = 1 AND Transfert <= CreatedUtc ";
                     response.Verbosity = result.GetResultValueAs<string>("Verbosity") ?? string.Empty;
                     response.ServiceVersion = result.GetResultValueAs<string>("ServiceVersion") ?? string.Empty;
                     response.UniqueServiceId = result.GetResultValueAs<string>("UniqueServiceId") ?? string.Empty;
-                    var lastReceivedServiceLogUtc = result.GetResultValueAs<DateTime?>("DateTime") ?? null;
+                    var lastReceivedServiceLogUtc = result.GetResultValueAs<DateTime?>("DateTime");
                     response.LastReceivedServiceLogUtc = (lastReceivedServiceLogUtc is null)
                         ? null : DateTime.SpecifyKind(lastReceivedServiceLogUtc.Value, DateTimeKind.Utc);
                     response.State = result.GetResultValueAs<int>("State");
@@ -160,8 +160,7 @@ WHERE snd.State = 2 OR snd.State = 1 AND Transfert <= CreatedUtc ";
             }
             catch (Exception ex)
             {
-                var error = $"{ex.Message}";
-                await error.LogUiAsync();
+                await ex.Message.LogUiAsync();
             }
 
             Console.WriteLine("Executed get server log command.");

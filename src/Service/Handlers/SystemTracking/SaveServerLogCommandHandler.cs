@@ -10,7 +10,7 @@ namespace AlreBex.Service.Handlers.SystemTracking
             var dataManager = await new SqlExecutor("").GetDataManagerAsync();
 
             command.Log.ServiceLogUploadTime = DateTime.UtcNow;
-            var data = new[] { ServerServiceLog.ToDictionary(command.Log) } ?? Array.Empty<Dictionary<string, object?>>();
+            var data = new[] { ServerServiceLog.ToDictionary(command.Log) };
             await dataManager.InsertIntoAsync("ServiceLogs", data).ConfigureAwait(false);
         }
     }

@@ -187,7 +187,7 @@ public partial class AppShell
 
     private async void OnSiteSelected(Site site)
     {
-        await SitesManager.SetActivedSite(site);
+        await SitesManager.SetActiveSite(site);
         FlyoutIsPresented = false;
     }
 

@@ -117,7 +117,7 @@ public partial class WorkflowEditorPage : ContentPage
         {
             // The site is added before it is activated.
             await SitesManager.AddSiteAsync(site);
-            await SitesManager.SetActivedSite(site);
+            await SitesManager.SetActiveSite(site);
         }
         else await SitesManager.UpdateSiteAsync(site);
 

@@ -26,11 +26,11 @@ public partial class NativeQrScanPopup : Popup
     /// <summary>
     /// Popup for scanning QR code
     /// </summary>
-    /// <param name="twoDimensionnal">if true, will scan QR codes only, otherwise all formats</param>
-    public NativeQrScanPopup(bool twoDimensionnal = true)
+    /// <param name="twoDimensional">if true, will scan QR codes only, otherwise all formats</param>
+    public NativeQrScanPopup(bool twoDimensional = true)
     {
         InitializeComponent();
-        if (twoDimensionnal)
+        if (twoDimensional)
         {
             cameraBarcodeReaderView.BarcodeSymbologies = BarcodeFormats.QRCode;
         }

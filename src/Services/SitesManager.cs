@@ -44,7 +44,7 @@ namespace AlreBex.Services
             await SaveAsync();
         }
 
-        public static async Task SetActivedSite(Site site)
+        public static async Task SetActiveSite(Site site)
         {
             foreach (var s in sites)
             {

@@ -82,7 +82,7 @@ public class DictationTests(HostFixture app)
         }
         finally
         {
-            await SitesManager.SetActivedSite(site);
+            await SitesManager.SetActiveSite(site);
         }
     }
 

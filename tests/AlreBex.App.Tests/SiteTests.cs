@@ -110,7 +110,7 @@ public class SiteTests(HostFixture app)
         await app.WaitForPageAsync<DictationEditorPage>();
         Assert.Equal("pmartin", DictationsManager.GetDictations().First().AuthorUserLogon);
 
-        await SitesManager.SetActivedSite(SitesManager.GetSites().First(s => s.ServerGuid == "guid-nord"));
+        await SitesManager.SetActiveSite(SitesManager.GetSites().First(s => s.ServerGuid == "guid-nord"));
         await app.ShowFlyoutItemAsync<DictationsPage>(0);
     }
 

@@ -96,7 +96,7 @@ public partial class App : Microsoft.Maui.Controls.Application
         await PermissionsController.GetMicrophoneAsync();
         await PermissionsController.GetCameraAsync();
 
-        return await Task.FromResult(true);
+        return true;
 
     }
 

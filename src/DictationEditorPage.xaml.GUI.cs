@@ -406,11 +406,9 @@ public partial class DictationEditorPage
     {
         // Toggles between the two tracks. Only Dictation and Instruction are handled, so any other
         // value switches to Dictation.
-        int audioType = currentAudioType == AudioService.AudioType.Dictation
-            ? (int)AudioService.AudioType.Instruction
-            : (int)AudioService.AudioType.Dictation;
-
-        SetAudioType((AudioService.AudioType)audioType);
+        SetAudioType(currentAudioType == AudioService.AudioType.Dictation
+            ? AudioService.AudioType.Instruction
+            : AudioService.AudioType.Dictation);
 
         // This switches on the type after SetAudioType, so the tooltip and style show the state
         // that is now active.

@@ -632,19 +632,13 @@ public partial class DictationEditorPage : ContentPage
             currentDictation.DictationDuration = dictationAudioService?.Duration ?? 0;
             currentDictation.InstructionDuration = instructionAudioService?.Duration ?? 0;
 
-            Dictation? newSettings = null;
-            DictationEndingPage.DictationEndingPageResult? result = null;
-
             // The flag is set before the modal push, because pushing it makes this page disappear
             // and reappear. It is reset in finally, whatever the outcome.
             dictationEndingPageShown = true;
             var prompt = new DictationEndingPage(currentDictation, isNewDictation);
             await Navigation.PushModalAsync(prompt);
 
-            var (settings, endingResult) = await prompt.WaitForResultAsync();
-
-            newSettings = settings;
-            result = endingResult;
+            var (newSettings, result) = await prompt.WaitForResultAsync();
 
             // If both values are null, the user closed the ending page without choosing. Only the
             // modal is closed, and the editor stays open.

@@ -218,8 +218,7 @@ public partial class DictationEndingPage : ContentPage
 
     private void OnDictionnaireChanged(object sender, EventArgs e)
     {
-        var selectedTopicObj = DictionnairePicker.SelectedItem;
-        if (selectedTopicObj is string selectedTopic)
+        if (DictionnairePicker.SelectedItem is string selectedTopic)
         {
             dictation.Topic = selectedTopic;
             // A topic with no worktype of the same name gets a new default WorkType, never null.

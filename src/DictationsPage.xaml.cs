@@ -199,14 +199,10 @@ public partial class DictationsPage : ContentPage
         {
             try
             {
-                string? ident = null;
-                string? jobTitle = null;
                 var creationPage = new DictationCreationPage();
                 await Navigation.PushModalAsync(creationPage);
 
-                var result = await creationPage.WaitForResultAsync();
-                ident = result.Ident;
-                jobTitle = result.Title;
+                var (ident, jobTitle) = await creationPage.WaitForResultAsync();
 
                 // Both values null is read as a cancelled creation; the modal is still open, so it
                 // is popped here before returning.
@@ -237,10 +233,6 @@ public partial class DictationsPage : ContentPage
                 await Task.Yield();
 
                 await Navigation.PushAsync(new DictationEditorPage(newDictation, true, isSentDictation: false));
-
-                creationPage = null;
-                newDictation = null;
-
             }
             catch (Exception ex)
             {

@@ -8,8 +8,7 @@ namespace AlreBex.Converters
         {
             if (value is ButtonStateAndMicLevel buttonStateAndLevel)
             {
-                var buttonState = buttonStateAndLevel.ButtonState;
-                switch (buttonState)
+                switch (buttonStateAndLevel.ButtonState)
                 {
                     case ButtonState.Recording:
                         return AppResourceManager.GetColor("ErrorColor");

@@ -6,9 +6,9 @@ namespace AlreBex.Converters
     {
         public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
         {
-            if (value is ButtonStateAndMicLevel buttonConverter)
+            if (value is ButtonStateAndMicLevel buttonStateAndLevel)
             {
-                switch (buttonConverter.ButtonState)
+                switch (buttonStateAndLevel.ButtonState)
                 {
                     case ButtonState.Playing: return Strings.Done;
                     case ButtonState.Recording: return Strings.Done;

@@ -200,8 +200,7 @@ namespace AlreBex.Services
             newDictation.WorkType = newDictation.Site?.DefaultWorkType ?? newDictation.WorkType;
             newDictation.SendState = Dictation.SendStates.Draft;
 
-            string OldTitle = dictation.JobTitle;
-            newDictation.JobTitle = OldTitle + " - Copie";
+            newDictation.JobTitle = dictation.JobTitle + " - Copie";
 
             try
             {

@@ -130,7 +130,7 @@ public partial class DraftDictationsView : ContentView, INotifyPropertyChanged
 	{
 		if (!DictationsManager.IsSelectionMode)
 		{
-			if (sender is Button b && b.CommandParameter is object r && r is Dictation selectedDictation)
+			if (sender is Button b && b.CommandParameter is Dictation selectedDictation)
 			{
 				if (selectedDictation.SendState == Dictation.SendStates.Sending)
 				{

@@ -293,8 +293,7 @@ namespace AlreBex.Services.Data
         {
             if (File.Exists(sourceFilePath))
             {
-                string filiFile = Path.GetFileName(sourceFilePath);
-                File.Copy(sourceFilePath, Path.Combine(CacheAudioServiceDirectory, filiFile), overwrite);
+                File.Copy(sourceFilePath, Path.Combine(CacheAudioServiceDirectory, Path.GetFileName(sourceFilePath)), overwrite);
             }
         }
 

@@ -335,10 +335,10 @@ public static class WavFileHelper
 
         using (var outStream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
         {
-            // Longueur des données audio (0 car le file() est vide)
+            // Longueur des données audio (0 car le fichier est vide)
             long audioLength = 0;
 
-            // Taille totale du file() (data + en-tête)
+            // Taille totale du fichier (data + en-tête)
             long dataLength = audioLength + 36;
 
             // Paramètres audio
@@ -348,7 +348,7 @@ public static class WavFileHelper
             // Écrire un en-tête WAV valide
             WriteWaveFileHeader(outStream, audioLength, dataLength, sampleRate, byteRate);
 
-            return filePath; // Retourne le chemin du file() créé
+            return filePath; // Retourne le chemin du fichier créé
         }
     }
 
@@ -364,7 +364,7 @@ public static class WavFileHelper
     /// <summary>
     ///     Lit un échantillon audio à une position donnée (en ms) et retourne l'amplitude absolue en pourcentage (0-100)
     /// </summary>
-    /// <param name="filePath">Chemin du file() audio WAV</param>
+    /// <param name="filePath">Chemin du fichier audio WAV</param>
     /// <param name="msPosition">Position en millisecondes</param>
     /// <param name="windowSizeMs">Taille de la fenêtre en ms (par défaut 100 ms)</param>
     /// <returns>Pic absolu en pourcentage (0 à 100)</returns>

@@ -33,8 +33,8 @@ namespace AlreBex.Services.Audio
         private AudioMode currentAudioMode;
         private Timer? positionMoverTimer;
 
-        private string dictationTempFileName = "dicttemp";
-        private string instructionTempFileName = "insttemp";
+        private string dictationTempFileName = AudioServiceConstants.AUDIO_DICT_TEMP_WAV_FILE;
+        private string instructionTempFileName = AudioServiceConstants.AUDIO_INST_TEMP_WAV_FILE;
         private string fileName = string.Empty;
 
         // States

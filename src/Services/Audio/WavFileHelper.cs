@@ -26,17 +26,17 @@ public static class WavFileHelper
     /// </summary>
     public static int GetSampleRate()
     {
-        return Preferences.Get("SAMPLERATE", 16000);
+        return Preferences.Get("SAMPLERATE", AudioServiceConstants.AUDIO_SAMPLERATE);
     }
 
     public static int GetNumChannels()
     {
-        return Preferences.Get("CHANNELS", 1);
+        return Preferences.Get("CHANNELS", AudioServiceConstants.AUDIO_NB_CHANNELS);
     }
 
     public static int GetBitsPerSample()
     {
-        return Preferences.Get("BPS", 16);
+        return Preferences.Get("BPS", AudioServiceConstants.AUDIO_RECORDER_BPP);
     }
 
     /// <summary>
@@ -129,16 +129,16 @@ public static class WavFileHelper
     {
         // The result goes to a separate file whose path is returned. The original files are not
         // modified.
-        var backupFile = AudioServiceConstants.GetFilePath($"{inFile}.bak", ".wav");
+        var backupFile = AudioServiceConstants.GetFilePath($"{inFile}{AudioServiceConstants.WAVFILEHELPER_SUFFIX_TEMP_FILE}", AudioServiceConstants.AUDIO_FILE_EXT_WAV);
         try
         {
             using (var backupStream = new FileStream(backupFile, FileMode.Create))
             {
                 using (var sourceFileStream =
-                       new FileStream(AudioServiceConstants.GetFilePath(inFile, ".wav"), FileMode.Open))
+                       new FileStream(AudioServiceConstants.GetFilePath(inFile, AudioServiceConstants.AUDIO_FILE_EXT_WAV), FileMode.Open))
                 {
                     using (var insertFileStream =
-                           new FileStream(AudioServiceConstants.GetFilePath(fromFile, ".wav"), FileMode.Open))
+                           new FileStream(AudioServiceConstants.GetFilePath(fromFile, AudioServiceConstants.AUDIO_FILE_EXT_WAV), FileMode.Open))
                     {
                         var sourceAudioLength = sourceFileStream.Length - 44; // Audio sans en-tête
                         var insertAudioLength = insertFileStream.Length - 44; // Audio sans en-tête
@@ -212,8 +212,8 @@ public static class WavFileHelper
         {
             (start, end) = (end, start);
         }
-        var filePath = AudioServiceConstants.GetFilePath(fileName, ".wav");
-        var backupPath = $"{filePath}.bak";
+        var filePath = AudioServiceConstants.GetFilePath(fileName, AudioServiceConstants.AUDIO_FILE_EXT_WAV);
+        var backupPath = $"{filePath}{AudioServiceConstants.WAVFILEHELPER_SUFFIX_TEMP_FILE}";
 
         try
         {
@@ -262,7 +262,7 @@ public static class WavFileHelper
     public static string DeletePartOfFile(string fileName, long start)
     {
         var filePath = Path.Combine(FileSystem.CacheDirectory, $"{fileName}.wav");
-        var backupPath = $"{filePath}.bak";
+        var backupPath = $"{filePath}{AudioServiceConstants.WAVFILEHELPER_SUFFIX_TEMP_FILE}";
 
         try
         {
@@ -331,7 +331,7 @@ public static class WavFileHelper
     /// </summary>
     public static string CreateEmptyWavFile(string fileName)
     {
-        var filePath = AudioServiceConstants.GetFilePath(fileName, ".wav");
+        var filePath = AudioServiceConstants.GetFilePath(fileName, AudioServiceConstants.AUDIO_FILE_EXT_WAV);
 
         using (var outStream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
         {

@@ -13,7 +13,7 @@ namespace AlreBex.Platforms.Android.Helpers
             {
                 player.SetAudioAttributes(new AudioAttributes.Builder().SetUsage(AudioUsageKind.Media).SetContentType(AudioContentType.Speech).Build());
 
-                string filePath = AudioServiceConstants.GetFilePath(fileName, ".wav");
+                string filePath = AudioServiceConstants.GetFilePath(fileName, AudioServiceConstants.AUDIO_FILE_EXT_WAV);
 
                 // Shared across all players; GetVolume reads whichever file was opened last.
                 currentFile = filePath;
@@ -61,10 +61,10 @@ namespace AlreBex.Platforms.Android.Helpers
 
                 // Reads from the cache directory directly, unlike StartPlaying, which uses
                 // AudioServiceConstants.
-                string dir = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, fileName + ".wav");
-                currentFile = dir;
+                string filePath = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, fileName + ".wav");
+                currentFile = filePath;
 
-                player.SetDataSource(dir);
+                player.SetDataSource(filePath);
                 player.Prepare();
             }
             catch (IOException)

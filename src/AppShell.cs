@@ -12,7 +12,7 @@ namespace AlreBex;
 [XamlFilePath("AppShell.xaml")]
 public partial class AppShell
 {
-    private ObservableCollection<SiteMenuItem> siteMenuItem = [];
+    private ObservableCollection<SiteMenuItem> siteMenuItems = [];
 
     public AppShell()
     {
@@ -171,7 +171,7 @@ public partial class AppShell
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 Items.Add(menuItem);
-                siteMenuItem.Add(menuItem);
+                siteMenuItems.Add(menuItem);
             });
 
             // surveille les changements
@@ -211,7 +211,7 @@ public partial class AppShell
 
         try
         {
-            foreach (var mi in siteMenuItem)
+            foreach (var mi in siteMenuItems)
             {
                 // retirer sur le thread UI
                 MainThread.BeginInvokeOnMainThread(() =>
@@ -225,7 +225,7 @@ public partial class AppShell
 
             MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    siteMenuItem.Clear();
+                    siteMenuItems.Clear();
                 });
         }
         catch { }

@@ -312,7 +312,7 @@ public partial class DictationEditorPage : ContentPage
             InfoFrame.IsVisible = false;
         }
     }
-    private void SetInfosOverlayProperties(string iconGlyph, Color lightGlyphColor, Color darkGlyphColor, string text, bool retryBoutonVisible = false)
+    private void SetInfosOverlayProperties(string iconGlyph, Color lightGlyphColor, Color darkGlyphColor, string text, bool retryButtonVisible = false)
     {
         InfoGlyph.Glyph = iconGlyph;
         // This overload follows the app theme. The single-color overload sets a fixed color that
@@ -321,30 +321,30 @@ public partial class DictationEditorPage : ContentPage
 
         InfoLabel.Text = text;
 
-        if (retryBoutonVisible != InfoRetryButton.IsVisible)
+        if (retryButtonVisible != InfoRetryButton.IsVisible)
         {
-            InfoRetryButton.IsVisible = retryBoutonVisible;
+            InfoRetryButton.IsVisible = retryButtonVisible;
         }
     }
-    private void SetInfosOverlayProperties(string iconGlyph, Color glyphColor, string text, bool retryBoutonVisible = false)
+    private void SetInfosOverlayProperties(string iconGlyph, Color glyphColor, string text, bool retryButtonVisible = false)
     {
         InfoGlyph.Glyph = iconGlyph;
         InfoGlyph.Color = glyphColor;
 
         InfoLabel.Text = text;
 
-        if (retryBoutonVisible != InfoRetryButton.IsVisible)
+        if (retryButtonVisible != InfoRetryButton.IsVisible)
         {
-            InfoRetryButton.IsVisible = retryBoutonVisible;
+            InfoRetryButton.IsVisible = retryButtonVisible;
         }
     }
-    private void SetInfosOverlayProperties(string text, bool retryBoutonVisible = false)
+    private void SetInfosOverlayProperties(string text, bool retryButtonVisible = false)
     {
         InfoLabel.Text = text;
 
-        if (retryBoutonVisible != InfoRetryButton.IsVisible)
+        if (retryButtonVisible != InfoRetryButton.IsVisible)
         {
-            InfoRetryButton.IsVisible = retryBoutonVisible;
+            InfoRetryButton.IsVisible = retryButtonVisible;
         }
     }
 

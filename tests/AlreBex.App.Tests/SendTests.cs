@@ -34,7 +34,7 @@ public class SendTests(HostFixture app)
     }
 
     [Fact]
-    public async Task Send_job_mails_the_password_zip_through_exchange_once_the_server_is_back()
+    public async Task Sending_mails_the_password_zip_through_exchange_once_the_server_is_back()
     {
         await DictationsManager.RemoveAllDictationsAsync();
         var port = HostFixture.FreePort();

@@ -48,7 +48,7 @@ public class SiteTests(HostFixture app)
         Assert.True(site.IsActive);
         Assert.Equal("http://127.0.0.1:1/EWS/Exchange.asmx", site.MSEURL);
         Assert.Equal("sec-cardio", site.DefaultRecipient?.LoginName);
-        Assert.Contains(app.Host.DescribeShell(), l => l.Contains("(*) Clinique Nord (jdupont)"));
+        await app.WaitUntilAsync(() => app.Host.DescribeShell().Any(l => l.Contains("(*) Clinique Nord (jdupont)")));
         Assert.Single(SitesManager.GetSites(), s => s.IsActive);
     }
 
